@@ -1,0 +1,7 @@
+namespace Lanmera.Networking
+{
+    public interface IAuthoritativeCombatQuery
+    {
+        void Query(AuthoritativeCombatQueryRequest request, AuthoritativeCombatHitCollector hits);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lanmera.Networking
+{
+    public interface IReplicationV10InterestSource
+    {
+        bool IsDormantFor(int viewerFactionId, EntityId id);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Lanmera.Networking
+{
+    public enum ReplicationV10BaselineInstallResult
+    {
+        Applied = 0,
+        Stale = 1,
+        RejectedEpoch = 2,
+    }
+}
