@@ -90,21 +90,21 @@ namespace Lanmera.Voice {
             });
             Register(registry, GoTo,
                 "Move the named tribe members to one named landmark. Use only for travel, not gathering, hunting, scouting, or following the chief.",
-                VerbLane.TextOnly,
+                VerbLane.Action,
                 new JObject {
                     ["who"] = Who(),
                     ["place"] = SchemaBuilder.Enum("Named island landmark.", places)
                 }, new[] { "who", "place" });
             Register(registry, Gather,
                 "Gather a camp resource. What must be berries or wood. Use only when the chief asks to collect or fetch resources.",
-                VerbLane.TextOnly,
+                VerbLane.Action,
                 new JObject {
                     ["who"] = Who(),
                     ["what"] = SchemaBuilder.Enum("Resource to collect.", Resources)
                 }, new[] { "who", "what" });
             Register(registry, Hunt,
                 "Hunt prey for food. The only huntable prey is boar. Do not use for scouting or fighting rivals.",
-                VerbLane.TextOnly,
+                VerbLane.Action,
                 new JObject {
                     ["who"] = Who(),
                     ["prey"] = SchemaBuilder.Enum("Huntable prey.", Prey)
@@ -113,7 +113,7 @@ namespace Lanmera.Voice {
             if (includeAttack) {
                 Register(registry, Attack,
                     "Attack the hostile rival tribe. Attackers approach rival members, auto-equip clubs, fight until no rivals remain, or stop when given another order.",
-                    VerbLane.TextOnly,
+                    VerbLane.Action,
                     new JObject {
                         ["who"] = Who(),
                         ["target"] = SchemaBuilder.Enum("Hostile group to attack.", AttackTargets)
@@ -121,26 +121,26 @@ namespace Lanmera.Voice {
             }
             Register(registry, Scout,
                 "Explore and observe in a cardinal direction or toward a landmark; report sightings without engaging rivals.",
-                VerbLane.TextOnly,
+                VerbLane.Action,
                 new JObject {
                     ["who"] = Who(),
                     ["direction"] = SchemaBuilder.Enum("Direction or landmark to scout.", directions)
                 }, new[] { "who", "direction" });
             Register(registry, BuildFire,
                 "Build the campfire. Requires wood deposited at camp and takes time. Use only for an explicit fire-building order.",
-                VerbLane.TextOnly,
+                VerbLane.Action,
                 new JObject {
                     ["who"] = Who()
                 }, new[] { "who" });
             Register(registry, FollowMe,
                 "Make the named tribe members follow the player-chief until stopped or given another task.",
-                VerbLane.TextOnly,
+                VerbLane.Action,
                 new JObject {
                     ["who"] = Who()
                 }, new[] { "who" });
             Register(registry, Stop,
                 "Immediately stop the named tribe members' current movement or task. 'Stop' does not mean wait for task completion.",
-                VerbLane.TextOnly,
+                VerbLane.Action,
                 new JObject {
                     ["who"] = Who()
                 }, new[] { "who" });
@@ -148,7 +148,7 @@ namespace Lanmera.Voice {
             // Register pins Lanmera as the responder.
             Register(registry, Report,
                 "Ask named tribe members for their current task, location, carried resource, and useful observed state. This is a query, never an action.",
-                VerbLane.QueryOnly,
+                VerbLane.GeneratedFirstQuery,
                 new JObject {
                     ["who"] = Who()
                 }, new[] { "who" }, useReport: true);

@@ -5,7 +5,6 @@ using Lanmera.Networking;
 using Lanmera.Telemetry;
 using Lanmera.Tribe;
 using VoiceEngine;
-using VoiceEngine.Runtime;
 
 namespace Lanmera.Voice;
 

@@ -10,7 +10,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Newtonsoft.Json;
 using NetworkPayload = Unity.Collections.FixedString4096Bytes;
-using VoiceEngine.Core;
 
 namespace Lanmera.Voice
 {

@@ -4,11 +4,6 @@ using System.Diagnostics;
 using Lanmera.Networking;
 using Lanmera.Tribe;
 using UnityEngine;
-using VoiceEngine.Dialogue;
-using VoiceEngine.Intent;
-using VoiceEngine.Orders;
-using VoiceEngine.Telemetry;
-using DataValidationResult = Lanmera.Networking.DataValidationResult;
 
 namespace Lanmera.Voice
 {

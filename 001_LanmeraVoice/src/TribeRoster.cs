@@ -29,9 +29,9 @@ namespace Lanmera.Voice {
         /// This throws if the current voices have no "Lanmera" entry. Every fallback path in this
         /// class relies on that entry.
         /// </summary>
-        public (ICharacterVoice Voice, string SpeakerId) Default => (_voices["Lanmera"], "Lanmera");
+        public (ICharacterVoice voice, string speakerId) Default => (_voices["Lanmera"], "Lanmera");
 
-        public (ICharacterVoice Voice, string SpeakerId) ResponderFor(ParsedCommand command) {
+        public (ICharacterVoice voice, string speakerId) ResponderFor(ParsedCommand command) {
             // Only the first named member answers. A name with no voice, such as "tribe", falls
             // through to Lanmera.
             var who = (command.Args?["who"] as JArray)?.Values<string>()?.FirstOrDefault();
@@ -41,7 +41,7 @@ namespace Lanmera.Voice {
             return Default;
         }
 
-        public (ICharacterVoice Voice, string SpeakerId) ForSpeakerId(string speakerId) {
+        public (ICharacterVoice voice, string speakerId) ForSpeakerId(string speakerId) {
             // A null id is turned into an empty string, because TryGetValue does not accept a null
             // key; the lookup then misses and falls back to Lanmera.
             return _voices.TryGetValue(speakerId ?? "", out var voice) ? (voice, speakerId) : Default;

@@ -172,10 +172,10 @@ namespace Lanmera.Telemetry
                 ["provider_started_at_utc"] = record.StartedAtUtc.ToString(
                     "o", CultureInfo.InvariantCulture),
                 ["duration_ms"] = record.DurationMs,
-                ["provider_ms"] = record.Kind == AiOperationKind.Generation
+                ["provider_ms"] = record.Kind == AiOperationKind.SpeechSynthesis
                     ? TelemetryAiEnrichment.ProviderMs(response) : null,
                 ["playback_ms"] = TelemetryAiEnrichment.PlaybackMs(
-                    record.DurationMs, record.Kind == AiOperationKind.Generation
+                    record.DurationMs, record.Kind == AiOperationKind.SpeechSynthesis
                         ? TelemetryAiEnrichment.ProviderMs(response) : null),
                 ["success"] = record.Success,
                 ["status"] = status,

@@ -54,9 +54,9 @@ namespace Lanmera.Telemetry
         {
             switch (kind)
             {
-                case AiOperationKind.Stt: return "stt";
-                case AiOperationKind.Parser: return "parser";
-                case AiOperationKind.Dialogue: return "dialogue";
+                case AiOperationKind.SpeechTranscription: return "stt";
+                case AiOperationKind.CommandParsing: return "parser";
+                case AiOperationKind.CharacterDialogue: return "dialogue";
                 // Every kind other than Stt, Parser and Dialogue maps to "tts", including any kind
                 // added later.
                 default: return "tts";

@@ -11,56 +11,6 @@ using Newtonsoft.Json.Linq;
 namespace Lanmera.Telemetry
 {
     /// <summary>
-    /// One downloaded pending batch. Acknowledge only the exact file that produced this value.
-    /// </summary>
-    public sealed class TelemetryPendingBatch
-    {
-        /// <summary>
-        /// Holds the compressed bytes exactly as read, so what is sent is what was checked; a null
-        /// array is rejected.
-        /// </summary>
-        public TelemetryPendingBatch(
-            string pendingPath,
-            byte[] compressedBytes,
-            int schemaVersion,
-            string sessionId,
-            string installId,
-            string batchId)
-        {
-            PendingPath = pendingPath;
-            CompressedBytes = compressedBytes ?? throw new ArgumentNullException(nameof(compressedBytes));
-            SchemaVersion = schemaVersion;
-            BatchId = batchId;
-            SessionId = sessionId;
-            InstallId = installId;
-        }
-
-        public string PendingPath { get; }
-        public byte[] CompressedBytes { get; }
-        public int SchemaVersion { get; }
-        public string BatchId { get; }
-        public string SessionId { get; }
-        public string InstallId { get; }
-    }
-
-    public sealed class TelemetryPendingBatchLoad
-    {
-        /// <summary>
-        /// A null batch means the file was seen but failed its identity checks and is a candidate
-        /// for Quarantine, not Acknowledge.
-        /// </summary>
-        public TelemetryPendingBatchLoad(string pendingPath, TelemetryPendingBatch batch)
-        {
-            PendingPath = pendingPath ?? throw new ArgumentNullException(nameof(pendingPath));
-            Batch = batch;
-        }
-
-        /// <summary>The observed file; a nonnull Batch makes this exact path eligible for Acknowledge.</summary>
-        public string PendingPath { get; }
-        public TelemetryPendingBatch Batch { get; }
-    }
-
-    /// <summary>
     /// Durable event journal and compressed pending-batch state.
     /// </summary>
     public sealed class TelemetryOutbox

@@ -1,3 +1,5 @@
+using System;
+
 namespace VoiceEngine;
 
 public static class Pcm16Audio

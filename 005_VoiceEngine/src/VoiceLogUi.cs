@@ -33,7 +33,7 @@ public static class VoiceLogUi
     }
     public static float GlowIntensity(VoiceGlowState state, float micLevel, double timeSec)
     {
-        if (state == VoiceGlowState.Off) return 0f;
+        if (state == VoiceGlowState.None) return 0f;
         // Pulse runs 0..1 with a period of 2π/2.618 ≈ 2.4 s.
         float pulse = (float)(0.5 + 0.5 * Math.Sin(timeSec * 2.6179938779914945));
         if (state == VoiceGlowState.Transcribing) { return 0.35f + 0.15f * pulse; }

@@ -78,7 +78,7 @@ namespace Lanmera.Tribe
     public void SetState(bool building, bool lit)
     {
         // Lit takes priority over building when both flags are set.
-        var next = lit ? CampfirePresentationState.Lit : building ? CampfirePresentationState.Building : CampfirePresentationState.Empty;
+        var next = lit ? CampfirePresentationState.Lit : building ? CampfirePresentationState.Building : CampfirePresentationState.Unlit;
         if (!IsConfigured)
         {
             State = next;

@@ -67,7 +67,7 @@ namespace Lanmera.Networking
             ChiefInputCommand newestLateInput = default;
             // Drain/fallback is strictly command order. A redundantly buffered older
             // tick cannot shorten the feed after a newer command stretched playback.
-            for (var i = 0; i < ChiefInputBatch.Capacity; i++)
+            for (var i = 0; i < ChiefInputBatch.InputCount; i++)
             {
                 var input = batch.Inputs[i];
                 if (input.Sequence == 0) continue;

@@ -7,12 +7,12 @@ namespace Lanmera.Networking
     public static class ChiefInputBatchCodec
     {
         /// <summary>
-        /// Each of the ChiefInputBatch.Capacity slots encodes to 4+4+1+1+1+2+2 = 15 bytes, always
+        /// Each of the ChiefInputBatch.InputCount slots encodes to 4+4+1+1+1+2+2 = 15 bytes, always
         /// written in full even when a slot is empty.
         /// </summary>
         public const int EncodedSize =
             (sizeof(uint) + sizeof(uint) + sizeof(sbyte) + sizeof(sbyte) + sizeof(byte) + sizeof(ushort) + sizeof(short)) *
-            ChiefInputBatch.Capacity;
+            ChiefInputBatch.InputCount;
         /// <summary>
         /// Adds two ints of slack so a Write that overruns is caught by the length check in Encode
         /// rather than by the writer running out of space.
@@ -52,7 +52,7 @@ namespace Lanmera.Networking
         public static int Write(ref FastBufferWriter writer, ChiefInputBatch batch)
         {
             if (batch == null) throw new ArgumentNullException(nameof(batch));
-            for (var i = 0; i < ChiefInputBatch.Capacity; i++)
+            for (var i = 0; i < ChiefInputBatch.InputCount; i++)
             {
                 var input = batch.Inputs[i];
                 writer.WriteValueSafe(input.Sequence);
@@ -70,7 +70,7 @@ namespace Lanmera.Networking
         public static void ReadInto(ref FastBufferReader reader, ChiefInputBatch batch)
         {
             if (batch == null) throw new ArgumentNullException(nameof(batch));
-            for (var i = 0; i < ChiefInputBatch.Capacity; i++)
+            for (var i = 0; i < ChiefInputBatch.InputCount; i++)
             {
                 reader.ReadValueSafe(out uint sequence);
                 reader.ReadValueSafe(out uint fixedTick);

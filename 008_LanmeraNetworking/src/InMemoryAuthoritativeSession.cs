@@ -4,7 +4,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
-using Lanmera.ClientFree;
 using IxdaNo;
 
 namespace Lanmera.Networking

@@ -182,7 +182,7 @@ namespace Lanmera.Networking
                 IxdaNo.AiModelConfigState.PublishSessionConfig(IxdaNo.AiSessionConfig.Defaults());
             }
             Debug.Log($"[multiplayer] local authority session installed; " +
-                      $"layout={LocalLayoutId}; protocol={BuildIdentity.CurrentProtocolVersion}");
+                      $"layout={LocalLayoutId}; protocol={MultiplayerConfiguration.CurrentProtocolVersion}");
             return true;
         }
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
@@ -220,7 +220,7 @@ namespace Lanmera.Networking
                 // Interactive client: hold the configuration until the player picks Join Multiplayer.
                 _deferredClientConfiguration = configuration;
                 Debug.Log($"[multiplayer] client configuration parsed and held for the session-start menu; " +
-                          $"protocol={BuildIdentity.CurrentProtocolVersion}");
+                          $"protocol={MultiplayerConfiguration.CurrentProtocolVersion}");
                 return;
             }
             StartProcess(configuration);
@@ -321,7 +321,7 @@ namespace Lanmera.Networking
         {
             Debug.Log("[multiplayer] bootstrap installing; role=" +
                       (config.IsServer ? "server" : "client") + "; protocol=" +
-                      BuildIdentity.CurrentProtocolVersion);
+                      MultiplayerConfiguration.CurrentProtocolVersion);
             IsMultiplayerProcess = true;
             IsServerProcess = config.IsServer;
 
@@ -434,7 +434,7 @@ namespace Lanmera.Networking
             }
             _session = new MultiplayerSession(
                 BuildIdentity.CurrentBuildVersion,
-                BuildIdentity.CurrentProtocolVersion,
+                MultiplayerConfiguration.CurrentProtocolVersion,
                 supplied => ConstantTimeEquals(_configuration.JoinCode, supplied));
             _networkManager.ConnectionApprovalCallback = ApproveConnection;
             _transport.SetConnectionData(_configuration.Address, _configuration.Port, _configuration.ListenAddress);
@@ -451,7 +451,7 @@ namespace Lanmera.Networking
                 LeaveMessage, ReceiveLeaveIntent);
             Debug.Log($"[multiplayer] dedicated server listening on UDP " +
                       $"{_configuration.ListenAddress}:{_configuration.Port}; " +
-                      $"build={BuildIdentity.CurrentBuildVersion}; protocol={BuildIdentity.CurrentProtocolVersion}; " +
+                      $"build={BuildIdentity.CurrentBuildVersion}; protocol={MultiplayerConfiguration.CurrentProtocolVersion}; " +
                       "supported_modes=solo,2,3,4");
         }
 
@@ -725,7 +725,7 @@ namespace Lanmera.Networking
                                  $"client_build={parsed?.BuildVersion ?? "(none)"}; " +
                                  $"server_build={BuildIdentity.CurrentBuildVersion}; " +
                                  $"client_protocol={parsed?.ProtocolVersion.ToString() ?? "(none)"}; " +
-                                 $"server_protocol={BuildIdentity.CurrentProtocolVersion}; " +
+                                 $"server_protocol={MultiplayerConfiguration.CurrentProtocolVersion}; " +
                                  $"kind={(string.IsNullOrEmpty(parsed?.RequestedSessionKind) ? "(default)" : parsed.RequestedSessionKind)}: " +
                                  $"{decision.Reason}");
                 ServerJoinRejected?.Invoke(decision.Rejection, parsed);
@@ -863,7 +863,7 @@ namespace Lanmera.Networking
             var request = new JoinRequest
             {
                 PlayerName = _playerName.Trim(), InviteCode = _inviteCode, ReconnectToken = savedToken,
-                BuildVersion = BuildIdentity.CurrentBuildVersion, ProtocolVersion = BuildIdentity.CurrentProtocolVersion,
+                BuildVersion = BuildIdentity.CurrentBuildVersion, ProtocolVersion = MultiplayerConfiguration.CurrentProtocolVersion,
                 RequestedPlayerCount = _requestedPlayerCount,
                 RequestedSessionKind = _configuration.RequestedSessionKind,
                 SttModelId = _aiSelection.IdFor("stt"),
@@ -1088,7 +1088,7 @@ namespace Lanmera.Networking
                 SetJoinUi(true);
             }
         }
-        private void UpdateClientModalGate() => IxdaNo.LocalInputModalGate.Set(IxdaNo.LocalInputModal.JoinPlaytestUi, _showJoinUi || _showSoloReconnectUi);
+        private void UpdateClientModalGate() => IxdaNo.LocalInputModalGate.Set(IxdaNo.LocalInputModal.MultiplayerJoin, _showJoinUi || _showSoloReconnectUi);
         private static void ClearLocalAssignment()
         {
             LocalTargetPlayerCount = 0;
@@ -1182,7 +1182,7 @@ namespace Lanmera.Networking
             if (_configuration == null || _configuration.IsServer) { return; }
             // The warmup overlay takes over only while neither modal window is shown.
             if (!_showJoinUi && !_showSoloReconnectUi) { DrawWarmupOverlay(); return; }
-            if (!IxdaNo.LocalInputModalGate.IsTopmost(IxdaNo.LocalInputModal.JoinPlaytestUi)) { return; }
+            if (!IxdaNo.LocalInputModalGate.IsTopmost(IxdaNo.LocalInputModal.MultiplayerJoin)) { return; }
             var previousColor = GUI.color;
             GUI.color = new Color(0f, 0f, 0f, 0.72f);
             GUI.DrawTexture(new Rect(0f, 0f, Screen.width, Screen.height), Texture2D.whiteTexture);
@@ -1361,7 +1361,7 @@ namespace Lanmera.Networking
         {
             // App quit while still alive from the players' point of view: release the ticket.
             EndSoloTicketKeepalive(release: true);
-            IxdaNo.LocalInputModalGate.Set(IxdaNo.LocalInputModal.JoinPlaytestUi, false);
+            IxdaNo.LocalInputModalGate.Set(IxdaNo.LocalInputModal.MultiplayerJoin, false);
             if (Instance == this) { Instance = null; }
             UnregisterAssignmentHandler();
             if (_networkManager == null) { return; }

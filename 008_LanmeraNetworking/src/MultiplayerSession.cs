@@ -199,7 +199,7 @@ namespace Lanmera.Networking
             }
             assignmentKind = reconnectSlot != null
                 ? JoinAssignmentKind.Reconnect
-                : resurrected ? JoinAssignmentKind.Resurrected : JoinAssignmentKind.Fresh;
+                : resurrected ? JoinAssignmentKind.Replacement : JoinAssignmentKind.Initial;
             slot.AdvanceLease();
             slot.PlayerName = CleanPlayerName(request.PlayerName);
             slot.ClientId = clientId;
@@ -385,7 +385,7 @@ namespace Lanmera.Networking
             if (!_matchStarted)
             {
                 for (int index = 0; index < TargetPlayerCount; index++)
-                    if (_slots[index].Presence == SlotPresence.Vacant) return _slots[index];
+                    if (_slots[index].Presence == SlotPresence.Empty) return _slots[index];
             }
             FactionSlot oldestDeparture = null;
             for (int index = 0; index < TargetPlayerCount; index++)
@@ -402,7 +402,7 @@ namespace Lanmera.Networking
             if (_matchStarted)
             {
                 for (int index = 0; index < TargetPlayerCount; index++)
-                    if (_slots[index].Presence == SlotPresence.Vacant) return _slots[index];
+                    if (_slots[index].Presence == SlotPresence.Empty) return _slots[index];
             }
             return null;
         }

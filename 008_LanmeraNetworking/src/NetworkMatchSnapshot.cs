@@ -1,7 +1,6 @@
 using System;
 using Unity.Collections;
 using IxdaNo;
-using Lanmera.Gameplay.Islands;
 using UnityEngine;
 
 namespace Lanmera.Networking

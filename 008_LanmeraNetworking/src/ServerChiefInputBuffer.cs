@@ -43,7 +43,7 @@ namespace Lanmera.Networking
             var capacityDrops = 0;
             var highestLateDroppedSequence = 0u;
             // The batch is walked from last to first; later slots are assumed to be newer.
-            for (var i = ChiefInputBatch.Capacity - 1; i >= 0; i--)
+            for (var i = ChiefInputBatch.InputCount - 1; i >= 0; i--)
             {
                 var input = batch.Inputs[i];
                 if (input.Sequence == 0) continue;
@@ -127,7 +127,7 @@ namespace Lanmera.Networking
         private static bool IsHighestSequenceForTick(ChiefInputBatch batch, int index)
         {
             var candidate = batch.Inputs[index];
-            for (var other = 0; other < ChiefInputBatch.Capacity; other++)
+            for (var other = 0; other < ChiefInputBatch.InputCount; other++)
             {
                 if (other == index) continue;
                 var input = batch.Inputs[other];

@@ -87,7 +87,7 @@ namespace VoiceEngine.Commands
             _hooks = hooks ?? new TurnHooks();
             _interceptors = interceptors ?? Array.Empty<IUtteranceInterceptor>();
             Console = transcriptConsole
-                ?? new TranscriptConsole(200, localPlayerName: "Player");
+                ?? new TranscriptConsole(200, playerSpeakerName: "Player");
             options = options ?? new VoiceCommandEngineOptions();
             _confirmationPolicy = options.ConfirmationPolicy ?? new StandingRecommendationPolicy(
                 new[] {
@@ -409,7 +409,7 @@ namespace VoiceEngine.Commands
                     commands = new List<ParsedCommand> { ParsedCommand.Create("execute_standing_recommendation") };
                     commandsLabel = "execute_standing_recommendation";
                     _parseSkipped = true;
-                    _turnTrace.MarkSkipped(turn, VoiceTurnTrace.Stage.ParseEnd);
+                    _turnTrace.MarkSkipped(turn, VoiceTurnTrace.Stage.Parse);
                 }
                 else
                 {
@@ -418,7 +418,7 @@ namespace VoiceEngine.Commands
                     var context = WithStandingRecommendation(_world.WorldContext(), hadVisible ? visibleSummary : null);
                     var dialogueHistory = Console.RecentHistory(_dialogueHistoryLines, utterance);
                     commands = await ParseWithFallback(utterance, context, dialogueHistory, available);
-                    _turnTrace.Mark(turn, VoiceTurnTrace.Stage.ParseEnd);
+                    _turnTrace.Mark(turn, VoiceTurnTrace.Stage.Parse);
                     commandsLabel = CommandsLabel(commands);
                 }
 
@@ -600,7 +600,7 @@ namespace VoiceEngine.Commands
                     generatedFirst = command;
                     generationReport = result.Report;
                 }
-                else if (verb.Lane == VerbLane.DeterministicAcknowledgement)
+                else if (verb.Lane == VerbLane.Action)
                 {
                     // Deterministic verbs fall into three groups: executed ones are acknowledged
                     // together; those not executed and with no report are treated as still running
@@ -612,9 +612,9 @@ namespace VoiceEngine.Commands
                 }
                 // Only an executed deterministic verb counts as execution for the supersede rule;
                 // queries and deferred verbs leave a standing plan untouched.
-                if (verb.Lane == VerbLane.DeterministicAcknowledgement && result.Executed) executed = true;
+                if (verb.Lane == VerbLane.Action && result.Executed) executed = true;
             }
-            _turnTrace.Mark(turn, VoiceTurnTrace.Stage.DispatchEnd);
+            _turnTrace.Mark(turn, VoiceTurnTrace.Stage.Dispatch);
 
             // Executing under the standing recommendation clears it — every
             // OTHER executing turn is a supersede (ADR-0005), noted in the
@@ -673,7 +673,7 @@ namespace VoiceEngine.Commands
             // will report later, so the turn closes without an extra line.
             if (deterministicAcks.Count == 0 && (runningFirst != null || runningAcks.Count > 0 || deferred.Count > 0))
             {
-                _turnTrace.Mark(turn, VoiceTurnTrace.Stage.ResponseEnd);
+                _turnTrace.Mark(turn, VoiceTurnTrace.Stage.Response);
                 LogTurnSummary(turn, commandsLabel);
                 return true;
             }
@@ -696,16 +696,16 @@ namespace VoiceEngine.Commands
             // contract — STAY SILENT (ADR-0009). The catalog ack above
             // already voiced the normative acknowledgement, so nothing
             // canned is substituted.
-            string ack = _roster.Acknowledge(deterministicAcks);
+            string catalogAck = _roster.Acknowledge(deterministicAcks);
             // The colour reply is given the catalog ack as a third argument so the character can
             // build on it rather than restate it.
             string response = (_hooks.SuppressGeneratedActionColor?.Invoke() ?? false) || speaker.Item1 == null
                 ? null
-                : await speaker.Item1.RespondAsync(utterance, BuildSituation(string.Join("; ", commands), standingReport, utterance, supersede), ack);
+                : await speaker.Item1.RespondAsync(utterance, BuildSituation(string.Join("; ", commands), standingReport, utterance, supersede), catalogAck);
 
             // The response is marked done before the colour line is voiced, so the turn's timing
             // covers the dispatch and acknowledgement, not the optional flavour line.
-            _turnTrace.Mark(turn, VoiceTurnTrace.Stage.ResponseEnd);
+            _turnTrace.Mark(turn, VoiceTurnTrace.Stage.Response);
             LogTurnSummary(turn, commandsLabel);
             bool final = true;
             // A suppressed dispatch reply leaves the existing normative ack
@@ -793,10 +793,8 @@ namespace VoiceEngine.Commands
             foreach (var command in commands)
             {
                 if (!_verbs.TryGet(command.Name, out var verb)) continue;
-                // Batch is the lowest urgency and ends the scan at once; otherwise a single
-                // NonUrgent verb lowers the whole batch to NonUrgent.
-                if (verb.AckDelivery == Delivery.Batch) return Delivery.Batch;
-                if (verb.AckDelivery == Delivery.NonUrgent) delivery = Delivery.NonUrgent;
+                // Normal is the lowest urgency and ends the scan at once.
+                if (verb.AckDelivery == Delivery.Normal) return Delivery.Normal;
             }
             return delivery;
         }
@@ -810,7 +808,7 @@ namespace VoiceEngine.Commands
         {
             // The turn is marked before the line is voiced, so a speech sink that throws still
             // leaves the turn logged once, and the catch block does not speak a second time.
-            _turnTrace.Mark(turn, VoiceTurnTrace.Stage.ResponseEnd);
+            _turnTrace.Mark(turn, VoiceTurnTrace.Stage.Response);
             LogTurnSummary(turn, commandsLabel);
             responseMarked = true;
             VoiceLine(speaker, line, turn.Id);

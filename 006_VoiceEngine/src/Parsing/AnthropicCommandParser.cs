@@ -35,7 +35,7 @@ namespace VoiceEngine.Parsing
         }
 
         // Token usage of the last ParseAsync call ({input, output}).
-        public (int input, int output)? LastUsage { get; private set; }
+        public (int inputTokens, int outputTokens)? LastUsage { get; private set; }
 
         /// <summary>
         /// Primes DNS/TCP/TLS to the endpoint before the first utterance with a tiny real call

@@ -42,7 +42,7 @@ namespace VoiceEngine.Parsing
                 Debug.LogError(DevLoopTags.Message(DevLoopTags.Parse, "GEMINI_API_KEY is not set."));
         }
 
-        public (int input, int output)? LastUsage { get; private set; }
+        public (int inputTokens, int outputTokens)? LastUsage { get; private set; }
 
         /// <summary>
         /// Pre-pays DNS + TLS to the generateContent host with a one-token request,
@@ -122,7 +122,7 @@ namespace VoiceEngine.Parsing
                 // published.
                 LastUsage = usageOut;
                 AiTrace.SafeRecord(_traceSink, new AiTraceRecord(
-                    id, AiOperationKind.Parse, "gemini", Model, started,
+                    id, AiOperationKind.CommandParsing, "gemini", Model, started,
                     clock.Elapsed.TotalMilliseconds, ok,
                     request.responseCode > 0 ? (long?)request.responseCode : null,
                     AiTrace.Redact(requestBody.ToString(Formatting.None), new[] { _apiKey }),

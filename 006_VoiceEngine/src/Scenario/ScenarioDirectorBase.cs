@@ -105,12 +105,12 @@ namespace VoiceEngine.Scenario
             NudgeTickResult result = _gate.Tick(snapshot, GetVoiceActivity());
             // An idle tick leaves the cadence alone, so the gate is polled every frame until it
             // acts.
-            if (result == NudgeTickResult.Idle) return;
+            if (result == NudgeTickResult.NoNudge) return;
             // Clamped to at least 10 ms so a zero or negative interval cannot tick every frame.
             _nextCheck = Time.unscaledTime + Mathf.Max(0.01f, tickInterval);
             OnBeatObserved(_gate.CurrentBeatName);
             ApplyLeashes(_gate.ActiveHoldRanges);
-            if (result == NudgeTickResult.SurfacedNudge)
+            if (result == NudgeTickResult.NudgeEmitted)
             {
                 // This overwrites the normal interval: a chained beat waits only chainBreath, any
                 // other surfaced nudge waits the full cooldown.

@@ -160,7 +160,7 @@ namespace VoiceEngine.Speech
                 _traceSink,
                 new AiTraceRecord(
                     operationId,
-                    AiOperationKind.Transcription,
+                    AiOperationKind.SpeechTranscription,
                     "groq",
                     Model,
                     startedAtUtc,

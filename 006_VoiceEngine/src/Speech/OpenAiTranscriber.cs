@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 using UnityEngine.Networking;
 using VoiceEngine.Http;
 
@@ -152,6 +153,6 @@ namespace VoiceEngine.Speech
         /// free-text field is redacted against the API key.
         /// </summary>
         private void Trace(string operationId, DateTime startedAtUtc, double durationMs, bool success, UnityWebRequest request, string requestMetadata, string responseBody, string error)
-            => AiTrace.SafeRecord(_traceSink, new AiTraceRecord(operationId, AiOperationKind.Transcription, "openai", _model, startedAtUtc, durationMs, success, request.responseCode > 0 ? request.responseCode : (long?)null, AiTrace.Redact(requestMetadata, _apiKey), AiTrace.Redact(responseBody, _apiKey), AiTrace.Redact(error, _apiKey)));
+            => AiTrace.SafeRecord(_traceSink, new AiTraceRecord(operationId, AiOperationKind.SpeechTranscription, "openai", _model, startedAtUtc, durationMs, success, request.responseCode > 0 ? request.responseCode : (long?)null, AiTrace.Redact(requestMetadata, _apiKey), AiTrace.Redact(responseBody, _apiKey), AiTrace.Redact(error, _apiKey)));
     }
 }

@@ -1,0 +1,11 @@
+// Stand-in for the Unity engine: screen rectangles for IMGUI layout (holds x, y, width, height).
+namespace UnityEngine;
+
+public struct Rect
+{
+    public float x, y, width, height;
+
+    public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+
+    public float yMax => y + height;
+}

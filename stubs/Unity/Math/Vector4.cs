@@ -1,0 +1,9 @@
+// Stand-in for the Unity engine: 4D vector (holds shader vector values).
+namespace UnityEngine;
+
+public struct Vector4
+{
+    public float x, y, z, w;
+
+    public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+}
