@@ -3,8 +3,7 @@ namespace UnityEngine
 {
     public class GUIContent
     {
-        public GUIContent() { }
-        public GUIContent(string text) { this.text = text; }
+        internal GUIContent(string text) { this.text = text; }
         public static GUIContent none => new GUIContent("");
         public string text { get; set; }
     }

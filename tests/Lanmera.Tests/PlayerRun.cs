@@ -1,0 +1,61 @@
+using System.Diagnostics;
+
+namespace Lanmera.Tests
+{
+    /// <summary>Starts the game as a user does: the Player process with arguments, an input script and host settings.</summary>
+    public sealed class PlayerRun : IDisposable
+    {
+        readonly Process _process;
+        readonly System.Text.StringBuilder _output = new();
+        public string DataFolder { get; }
+
+        public PlayerRun(string arguments, IDictionary<string, string> settings = null)
+        {
+            DataFolder = Path.Combine(Path.GetTempPath(), "lanmera-test-" + Guid.NewGuid().ToString("N"));
+            var start = new ProcessStartInfo("dotnet", "exec " + Path.Combine(AppContext.BaseDirectory, "Player.dll") + " " + arguments)
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            };
+            start.Environment["LANMERA_HOST_DATA"] = DataFolder;
+            foreach (var setting in settings ?? new Dictionary<string, string>()) start.Environment[setting.Key] = setting.Value;
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
+            _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+        }
+
+        public string Output { get { lock (_output) return _output.ToString(); } }
+
+        public void Send(string line) { _process.StandardInput.WriteLine(line); _process.StandardInput.Flush(); }
+
+        /// <summary>Waits until the output holds the text; false on time-out.</summary>
+        public bool WaitFor(string text, double seconds = 30)
+        {
+            var clock = Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < seconds)
+            {
+                if (Output.Contains(text)) return true;
+                if (_process.HasExited) { _process.WaitForExit(); return Output.Contains(text); }
+                Thread.Sleep(50);
+            }
+            return false;
+        }
+
+        /// <summary>Sends quit and waits for the process to end; true when it ended by itself.</summary>
+        public bool Quit(double seconds = 30)
+        {
+            if (!_process.HasExited) Send("quit");
+            bool ended = _process.WaitForExit((int)(seconds * 1000));
+            if (ended) _process.WaitForExit();
+            return ended;
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited) _process.Kill(true);
+            _process.Dispose();
+            try { Directory.Delete(DataFolder, true); } catch (IOException) { }
+        }
+    }
+}
