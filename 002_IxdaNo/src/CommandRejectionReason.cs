@@ -11,6 +11,7 @@ namespace IxdaNo
         Unreachable,
         NotAuthorized,
         InvalidArguments,
-        PreconditionFailed
+        PreconditionFailed,
+        InvalidCommand
     }
 }

@@ -15,6 +15,7 @@ namespace IxdaNo
             CommandRejectionReason.NotAuthorized => "not_authorized",
             CommandRejectionReason.InvalidArguments => "invalid_arguments",
             CommandRejectionReason.PreconditionFailed => "precondition_failed",
+            CommandRejectionReason.InvalidCommand => "invalid_command",
             _ => null,
         };
     }

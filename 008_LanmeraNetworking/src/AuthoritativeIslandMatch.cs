@@ -728,7 +728,7 @@ namespace Lanmera.Networking
                         || (place.Equals("rival-camp", StringComparison.OrdinalIgnoreCase) && PlayerCount == 2)
                         || TryResolveColorCamp(place, out _, out _) || _landmarks.ContainsKey(place)) return null;
                     return place.Equals("rival-camp", StringComparison.OrdinalIgnoreCase)
-                        ? AmbiguousRivalCamp(faction.FactionId) : ServerCommandResult.Reject($"{place} is not known, chief.", CommandRejectionReason.AmbiguousReference);
+                        ? AmbiguousRivalCamp(faction.FactionId) : ServerCommandResult.Reject($"{place} is not known, chief.", CommandRejectionReason.UnknownPlace);
                 case "gather":
                     bool wood = string.Equals(args.what, "wood", StringComparison.OrdinalIgnoreCase);
                     bool berries = string.Equals(args.what, "berries", StringComparison.OrdinalIgnoreCase);
@@ -746,7 +746,7 @@ namespace Lanmera.Networking
                     string direction = args.direction.Trim();
                     return _landmarks.ContainsKey(direction) || direction.Equals("north", StringComparison.OrdinalIgnoreCase)
                         || direction.Equals("south", StringComparison.OrdinalIgnoreCase) || direction.Equals("east", StringComparison.OrdinalIgnoreCase)
-                        || direction.Equals("west", StringComparison.OrdinalIgnoreCase) ? null : ServerCommandResult.Reject($"{direction} is not known, chief.", CommandRejectionReason.AmbiguousReference);
+                        || direction.Equals("west", StringComparison.OrdinalIgnoreCase) ? null : ServerCommandResult.Reject($"{direction} is not known, chief.", CommandRejectionReason.UnknownPlace);
                 case "build_fire":
                     if (faction.FireLit || faction.FireBuilding) return ServerCommandResult.Reject("Fire already burns or is being built, chief.", CommandRejectionReason.PreconditionFailed);
                     return null;
@@ -1218,7 +1218,7 @@ namespace Lanmera.Networking
             }
             if (TryResolveColorCamp(place, out WorldPoint colorCamp, out WorldPoint colorNavigationCamp))
                 return AssignTravel(members, colorCamp, colorNavigationCamp, NetworkTribeTask.Moving, place, JobKind.Move);
-            if (!_landmarks.TryGetValue(place, out WorldPoint target)) return ServerCommandResult.Reject($"{place} is not known, chief.", CommandRejectionReason.AmbiguousReference);
+            if (!_landmarks.TryGetValue(place, out WorldPoint target)) return ServerCommandResult.Reject($"{place} is not known, chief.", CommandRejectionReason.UnknownPlace);
             if (!TryPrepareDestination(members, target, place, out WorldPoint pathTarget, out ServerCommandResult rejection)) return rejection;
             return AssignTravel(members, target, pathTarget, NetworkTribeTask.Moving, place, JobKind.Move);
         }
@@ -1445,7 +1445,7 @@ namespace Lanmera.Networking
                 };
                 // An unknown direction yields the zero offset and is refused. Landmarks are
                 // matched before directions.
-                if (offset.Equals(default(WorldPoint))) return ServerCommandResult.Reject($"{direction} is not known, chief.", CommandRejectionReason.AmbiguousReference);
+                if (offset.Equals(default(WorldPoint))) return ServerCommandResult.Reject($"{direction} is not known, chief.", CommandRejectionReason.UnknownPlace);
                 // Compass directions are 45 m from the tribe's own camp, not from the scouts.
                 target = faction.Camp + offset;
             }
@@ -1614,7 +1614,7 @@ namespace Lanmera.Networking
                 else
                 {
                     CancelWork(faction, member);
-                    member.LastEndReason = WorkOrderEndReason.Interrupted;
+                    member.LastEndReason = WorkOrderEndReason.Stopped;
                     member.Idle();
                 }
             }
@@ -1660,7 +1660,7 @@ namespace Lanmera.Networking
             rejection = null;
             if (!_navMeshLoaded) return true;
             if (!NavMesh.SamplePosition(ToVector3(requested), out NavMeshHit hit, NavMeshDestinationSampleDistance, NavMesh.AllAreas))
-            { rejection = ServerCommandResult.Reject($"No ground near {label}, chief.", CommandRejectionReason.NoWalkableGround); return false; }
+            { rejection = ServerCommandResult.Reject($"No ground near {label}, chief.", CommandRejectionReason.Unreachable); return false; }
             pathTarget = ToWorldPoint(hit.position);
             // One reachable member suffices for the whole group to be accepted; the rest may later
             // give up as unreachable.
@@ -1865,9 +1865,9 @@ namespace Lanmera.Networking
             member.PendingStop = false;
             member.PendingVerb = string.Empty;
             member.PendingArguments = string.Empty;
-            // A queued verb marks the old order superseded; an empty one, from stop, marks it
-            // interrupted.
-            member.LastEndReason = string.IsNullOrEmpty(verb) ? WorkOrderEndReason.Interrupted : WorkOrderEndReason.Superseded;
+            // A queued verb marks the old order replaced; an empty one, from stop, marks it
+            // stopped.
+            member.LastEndReason = string.IsNullOrEmpty(verb) ? WorkOrderEndReason.Stopped : WorkOrderEndReason.Replaced;
             member.Idle();
             // By now Deposit and Idle have emptied the member, so the replay cannot be queued
             // behind cargo again.
@@ -2073,7 +2073,7 @@ namespace Lanmera.Networking
             // Loaded members bank what they carry; empty ones release their holds.
             if (member.HasCommittedCargo) Deposit(faction, member);
             else CancelWork(faction, member);
-            member.LastEndReason = WorkOrderEndReason.Unreachable;
+            member.LastEndReason = WorkOrderEndReason.NavigationFailed;
             member.Idle();
             _revision++;
             Debug.LogWarning($"[multiplayer] {name} gave up moving to {target} after 4 blocked path attempts.");
@@ -2262,7 +2262,7 @@ namespace Lanmera.Networking
             {
                 if (index != factionId) choices.Add(_factions[index].ColorKey + "-camp");
             }
-            return ServerCommandResult.Reject($"Rival camp is ambiguous, chief. Say {string.Join(" or ", choices)}.", CommandRejectionReason.AmbiguousReference);
+            return ServerCommandResult.Reject($"Rival camp is ambiguous, chief. Say {string.Join(" or ", choices)}.", CommandRejectionReason.UnknownPlace);
         }
 
         private bool TryFaction(int factionId, out FactionRuntime faction)

@@ -213,11 +213,11 @@ namespace Lanmera.Networking
         { IslandMatchSnapshot snapshot = _match.Snapshot(); CaptureCatalog(); RefreshInterest(snapshot); return snapshot; }
 
         /// <summary>
-        /// includeUnavailable keeps non-alive entries, so later stages can zero their health and
+        /// includeDespawned keeps non-alive entries, so later stages can zero their health and
         /// empty their payloads.
         /// </summary>
         private void CaptureCatalog()
-        { _match.CopyEntityCatalog(_catalog, includeUnavailable: true); if (_catalog.Count > EntityCapacity) throw new InvalidOperationException("The authoritative entity catalog exceeded the match topology capacity."); }
+        { _match.CopyEntityCatalog(_catalog, includeDespawned: true); if (_catalog.Count > EntityCapacity) throw new InvalidOperationException("The authoritative entity catalog exceeded the match topology capacity."); }
         private void CopyEntityStates(IslandMatchSnapshot snapshot, List<ReplicationV10EntityState> destination)
         { destination.Clear(); for (int i = 0; i < _catalog.Count; i++) { AuthoritativeMatchEntity entity = _catalog[i]; EntityOwner owner = Owner(entity); ReplicationV10OwnerPrivateState privateState = OwnerPrivate(snapshot, entity); byte[] publicPayload = PublicStatePayload(snapshot, entity); byte[] ownerPrivatePayload = OwnerPrivateStatePayload(snapshot, entity); destination.Add(new ReplicationV10EntityState(new AuthoritativeEntityMetadata(entity.Id, entity.Kind, owner, entity.Lifecycle), Health(snapshot, entity), IsDormant(snapshot, entity), privateState, entity.Index, publicPayload, ownerPrivatePayload)); } }
         private void CopyCapturedMotion(List<ReplicationV10MotionSample> destination)

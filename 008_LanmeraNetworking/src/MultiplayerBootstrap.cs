@@ -7,6 +7,7 @@ using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 using UnityEngine.Networking;
+using UnityEngine.SceneManagement;
 
 namespace Lanmera.Networking
 {
@@ -148,6 +149,22 @@ namespace Lanmera.Networking
         }
 
         public static bool IsLocalSessionProcess { get; private set; }
+
+        /// <summary>The match and the client's prediction both step exactly 1/30 s.</summary>
+        public const float SimulationStepSeconds = 1f / 30f;
+
+        /// <summary>
+        /// Probe and gym scenes only present the island: no local chief rig and no playtest menu.
+        /// </summary>
+        public static bool IsPresentationOnlyScene
+        {
+            get
+            {
+                string scene = SceneManager.GetActiveScene().name ?? string.Empty;
+                return scene.IndexOf("probe", StringComparison.OrdinalIgnoreCase) >= 0
+                    || scene.IndexOf("gym", StringComparison.OrdinalIgnoreCase) >= 0;
+            }
+        }
 
         /// <summary>
         /// Installs a local solo session without opening a transport: the local player holds the
@@ -799,7 +816,7 @@ namespace Lanmera.Networking
                     {
                         Debug.Log("[multiplayer] last human left mid-match; holding the session for a 30-second reconnect grace.");
                     }
-                    else if (_session.Phase == SessionPhase.Lobby)
+                    else if (_session.Phase == SessionPhase.Empty)
                     {
                         // Once the lobby empties before the match, no pending join or leave can
                         // apply to the reset session.

@@ -6,5 +6,6 @@ namespace Lanmera.Networking
         Walk = 1,
         Sprint = 2,
         Airborne = 3,
+        Riding = 4,
     }
 }

@@ -214,7 +214,7 @@ namespace Lanmera.Networking
 
             ReplicationV10AssemblyResult result = _baselineAssembler.Add(chunk);
             // A duplicate chunk still counts as successful delivery.
-            if (result != ReplicationV10AssemblyResult.Completed) return result is ReplicationV10AssemblyResult.Added or ReplicationV10AssemblyResult.Duplicate;
+            if (result != ReplicationV10AssemblyResult.Completed) return result is ReplicationV10AssemblyResult.Incomplete or ReplicationV10AssemblyResult.Duplicate;
             if (!_baselineAssembler.TryGetSnapshot(out ReplicationV10BaselineSnapshot snapshot)) return RejectCompletedBaseline();
             // The revision may never move backwards across snapshots. long.MaxValue is refused so
             // that LastRevision + 1 and the delta window arithmetic cannot overflow.
@@ -232,7 +232,7 @@ namespace Lanmera.Networking
 
             // The sync state is asked to install first, and the live maps are replaced only after
             // it agrees. A refusal therefore leaves entities, tombstones and motion as they were.
-            if (_sync.InstallBaseline(snapshot) != ReplicationV10BaselineInstallResult.Installed) return RejectCompletedBaseline();
+            if (_sync.InstallBaseline(snapshot) != ReplicationV10BaselineInstallResult.Applied) return RejectCompletedBaseline();
             _entities.Clear();
             foreach (var pair in candidateEntities) _entities.Add(pair.Key, pair.Value);
             _retired.Clear();
@@ -295,7 +295,7 @@ namespace Lanmera.Networking
             _partialDeltaEstimatedBytes += addedBytes;
 
             ReplicationV10AssemblyResult result = assembler.Add(chunk);
-            if (result != ReplicationV10AssemblyResult.Completed) return result is ReplicationV10AssemblyResult.Added or ReplicationV10AssemblyResult.Duplicate;
+            if (result != ReplicationV10AssemblyResult.Completed) return result is ReplicationV10AssemblyResult.Incomplete or ReplicationV10AssemblyResult.Duplicate;
             // The assembler and its partial budget are released before TryGetBatch is checked, so
             // the partial counters cannot leak on either outcome.
             _deltaAssemblers.Remove(chunk.Revision);
@@ -329,7 +329,7 @@ namespace Lanmera.Networking
                     _gapBufferedBytes += completedEstimatedBytes;
                     _ready.Clear();
                     return true;
-                case ReplicationV10DeltaAcceptResult.Obsolete:
+                case ReplicationV10DeltaAcceptResult.Stale:
                     _ready.Clear();
                     return false;
                 case ReplicationV10DeltaAcceptResult.ResyncRequired:
@@ -562,7 +562,7 @@ namespace Lanmera.Networking
             // baseline chunk and a bad delta chunk report different reasons.
             RequireResync(HasBaseline
                 ? kind == ReplicationV10PacketKind.BaselineChunk
-                    ? ReplicationV10ResyncReason.AssemblyTimedOut
+                    ? ReplicationV10ResyncReason.BaselineRequired
                     : ReplicationV10ResyncReason.RevisionGap
                 : ReplicationV10ResyncReason.NewBaselineRequired);
         }

@@ -394,7 +394,7 @@ namespace Lanmera.Networking
                 uint acknowledgement = reader.ReadUInt32();
                 byte inputDeficit = reader.ReadByte();
                 var movementState = (NetworkMovementState)reader.ReadByte();
-                if ((byte)movementState > (byte)NetworkMovementState.Crouching)
+                if ((byte)movementState > (byte)NetworkMovementState.Riding)
                     throw new System.FormatException("Motion movement state is invalid.");
                 float headPitch = reader.ReadSingle();
                 // Same ±89 degree bound that the encoder enforces on head pitch.
@@ -456,7 +456,7 @@ namespace Lanmera.Networking
                     lifecycle = (EntityLifecycleState)reader.ReadByte();
                     // Lifecycle 0 is rejected, so a decoded record that carries lifecycle is never
                     // Unallocated.
-                    if ((byte)lifecycle == 0 || (byte)lifecycle > (byte)EntityLifecycleState.Resyncing)
+                    if ((byte)lifecycle == 0 || (byte)lifecycle > (byte)EntityLifecycleState.Retired)
                         throw new System.FormatException("Component lifecycle is invalid.");
                 }
                 if ((fields & ReplicationV10FieldMask.Health) != 0)
@@ -614,7 +614,7 @@ namespace Lanmera.Networking
             if (!IsValidKind(state.Metadata.Kind)) throw new System.ArgumentException("Entity kind is invalid.");
             if (!state.Metadata.Owner.IsValid) throw new System.ArgumentException("Entity owner is invalid.");
             if ((byte)state.Metadata.Lifecycle == 0 ||
-                (byte)state.Metadata.Lifecycle > (byte)EntityLifecycleState.Resyncing)
+                (byte)state.Metadata.Lifecycle > (byte)EntityLifecycleState.Retired)
                 throw new System.ArgumentException("Entity lifecycle is invalid.");
             if ((fields & ReplicationV10FieldMask.Health) != 0 &&
                 (!IsFinite(state.Health) || state.Health < 0f || state.Health > MaximumHealth))
@@ -646,7 +646,7 @@ namespace Lanmera.Networking
             ValidateFiniteBounded(sample.VelocityY, MaximumVelocityMagnitude, "velocity");
             ValidateFiniteBounded(sample.VelocityZ, MaximumVelocityMagnitude, "velocity");
             if (!IsFinite(sample.Yaw)) throw new System.ArgumentException("Motion yaw is not finite.");
-            if ((byte)sample.MovementState > (byte)NetworkMovementState.Crouching)
+            if ((byte)sample.MovementState > (byte)NetworkMovementState.Riding)
                 throw new System.ArgumentException("Motion movement state is invalid.");
             if (!IsFinite(sample.HeadPitch)
                 || System.Math.Abs(sample.HeadPitch) > 89f)

@@ -20,5 +20,7 @@ namespace Lanmera.Networking
         OwnerPrivateInventory = 1UL << 32,
         OwnerPrivateCommandSequence = 1UL << 33,
         OwnerPrivateStatePayload = 1UL << 34,
+        All = EntityKind | Owner | Lifecycle | Health | Dormant | LogicalIndex | PublicStatePayload
+            | OwnerPrivateInventory | OwnerPrivateCommandSequence | OwnerPrivateStatePayload,
     }
 }

@@ -147,7 +147,7 @@ namespace Lanmera.Networking
             // Both the HTTP status and the error code must match. Any other combination falls
             // through to the generic HTTP error.
             if (statusCode == 401 && error.error == "unauthorized")
-                return new SoloAllocatorResult(SoloAllocationOutcome.RecoverableAuth, "Allocator authorization was rejected.");
+                return new SoloAllocatorResult(SoloAllocationOutcome.Unauthorized, "Allocator authorization was rejected.");
             if (statusCode == 409 && error.error == "protocol_mismatch")
                 return new SoloAllocatorResult(SoloAllocationOutcome.ProtocolMismatch,
                     error.expected > 0 ? "Allocator expects protocol " + error.expected + "."
