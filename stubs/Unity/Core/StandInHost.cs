@@ -32,6 +32,14 @@ namespace UnityEngine
         {
             s_MainThreadId = Environment.CurrentManagedThreadId;
             StartTimestamp = Stopwatch.GetTimestamp();
+            // As in the engine, an await on the main thread resumes there, at the next frame start.
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new MainThreadContext());
+        }
+
+        sealed class MainThreadContext : System.Threading.SynchronizationContext
+        {
+            public override void Post(System.Threading.SendOrPostCallback callback, object state) => StandInHost.Post(() => callback(state));
+            public override System.Threading.SynchronizationContext CreateCopy() => this;
         }
 
         // The thread that runs the frames (the one that loaded the engine, until a frame is run elsewhere).
