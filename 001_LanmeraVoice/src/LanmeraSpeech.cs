@@ -21,11 +21,11 @@ namespace Lanmera.Voice {
         /// </summary>
         public static CharacterVoiceCatalog VoiceCatalog() {
             var profiles = new Dictionary<string, CharacterSpeechProfile>(StringComparer.OrdinalIgnoreCase) {
-                ["Lanmera"] = new CharacterSpeechProfile("Lanmera", "Uncle Lanmera", "VzUxYlA7dYF4xAPdkKQR", 0.92f, 0.40f, 0.75f, narrationFallbackVoiceId: "eleven_v3"),
-                ["Bork"] = new CharacterSpeechProfile("Bork", "Harry", "SOYHLrjzK2X1ezoPC6cr", 1.02f, 0.40f, 0.75f, narrationFallbackVoiceId: "eleven_v3"),
-                ["Mel"] = new CharacterSpeechProfile("Mel", "Laura", "FGY2WhTYpPnrIDTdsKH5", 1.08f, 0.40f, 0.75f, narrationFallbackVoiceId: "eleven_v3"),
-                ["Dut"] = new CharacterSpeechProfile("Dut", "River", "SAz9YHcvj6GT2YYXdXww", 0.98f, 0.40f, 0.75f, narrationFallbackVoiceId: "eleven_v3"),
-                ["Grix"] = new CharacterSpeechProfile("Grix", "Matilda", "XrExE9yKIg1WjnnlVkGX", 1.00f, 0.40f, 0.75f, narrationFallbackVoiceId: "eleven_v3")
+                ["Lanmera"] = new CharacterSpeechProfile("Lanmera", "Uncle Lanmera", "VzUxYlA7dYF4xAPdkKQR", 0.92f, 0.40f, 0.75f, expressiveModelId: "eleven_v3"),
+                ["Bork"] = new CharacterSpeechProfile("Bork", "Harry", "SOYHLrjzK2X1ezoPC6cr", 1.02f, 0.40f, 0.75f, expressiveModelId: "eleven_v3"),
+                ["Mel"] = new CharacterSpeechProfile("Mel", "Laura", "FGY2WhTYpPnrIDTdsKH5", 1.08f, 0.40f, 0.75f, expressiveModelId: "eleven_v3"),
+                ["Dut"] = new CharacterSpeechProfile("Dut", "River", "SAz9YHcvj6GT2YYXdXww", 0.98f, 0.40f, 0.75f, expressiveModelId: "eleven_v3"),
+                ["Grix"] = new CharacterSpeechProfile("Grix", "Matilda", "XrExE9yKIg1WjnnlVkGX", 1.00f, 0.40f, 0.75f, expressiveModelId: "eleven_v3")
             };
             // "Lanmera" is the default speaker and must match a key in the dictionary above.
             return new CharacterVoiceCatalog(profiles, "Lanmera");

@@ -11,7 +11,9 @@ namespace VoiceEngine.Http
         {
             // The model name and key are escaped separately, so a ':' or '/' in either cannot
             // alter the path or query; a null key becomes an empty value.
-            return EndpointBase + Uri.EscapeDataString(model) + ":generateContent?key=" + Uri.EscapeDataString(apiKey ?? "");
+            // GEMINI_BASE_URL, when set, replaces the service's scheme and host (a local stand-in).
+            string baseUrl = EnvApiKey.Resolve("GEMINI_BASE_URL");
+            return (baseUrl == null ? EndpointBase : baseUrl.TrimEnd('/') + "/v1beta/models/") + Uri.EscapeDataString(model) + ":generateContent?key=" + Uri.EscapeDataString(apiKey ?? "");
         }
 
         internal static JObject ThinkingConfig(string model)

@@ -97,6 +97,8 @@ namespace UnityEngine
         {
             if (clip != null) Debug.Log("[audio] play " + clip.name);
         }
+
+        public void Stop() { }
     }
 
     public static class AudioSettings
