@@ -138,7 +138,7 @@ async Task<string> Recognise(byte[] audio, int? rawRate, string vocabulary)
         string source = Path.Combine(folder.FullName, rawRate == null ? "in.wav" : "in.raw");
         string wav = Path.Combine(folder.FullName, "16k.wav");
         await File.WriteAllBytesAsync(source, audio);
-        var soxArgs = rawRate is int rate ? new List<string> { "-t", "raw", "-r", rate.ToString(), "-e", "signed-integer", "-b", "16", "-c", "1", "-L" } : new List<string>();
+        var soxArgs = rawRate is int rate ? new List<string> { "-D", "-t", "raw", "-r", rate.ToString(), "-e", "signed-integer", "-b", "16", "-c", "1", "-L" } : new List<string> { "-D" };
         soxArgs.AddRange([source, "-r", "16000", "-c", "1", "-b", "16", "-e", "signed-integer", wav]);
         var (soxExit, _, soxError) = await Run(sox, soxArgs);
         if (soxExit != 0)

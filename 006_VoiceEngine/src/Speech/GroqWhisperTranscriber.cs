@@ -61,7 +61,9 @@ namespace VoiceEngine.Speech
                 new MultipartFormDataSection("prompt", composedPrompt),
             };
 
-            using (var request = UnityWebRequest.Post(Endpoint, form))
+            // GROQ_BASE_URL, when set, stands for https://api.groq.com/openai/v1 (a local stand-in).
+            string endpoint = EnvApiKey.Resolve("GROQ_BASE_URL") is string baseUrl ? baseUrl.TrimEnd('/') + "/audio/transcriptions" : Endpoint;
+            using (var request = UnityWebRequest.Post(endpoint, form))
             {
                 // Timeout is in seconds; a stalled upload ends the turn after 30 rather than
                 // hanging it.

@@ -217,11 +217,13 @@ namespace VoiceEngine.Speech {
                     return;
                 }
                 var prompt = SttOptions.ComposeBiasPrompt(_options.StaticBiasPrompt(), _options.DynamicBiasContext);
-                await SendEventAsync(SessionUpdate(prompt), cancellation: cancellation);
+                // Sends don't take the turn token: a release while the session is still starting
+                // or mid-send would abort the socket, and StopAndTranscribe needs it open.
+                await SendEventAsync(SessionUpdate(prompt));
                 while (_recording && !cancellation.IsCancellationRequested) {
                     var position = Microphone.GetPosition(_device);
                     if (position >= 0) {
-                        await ReadMicToAsync(position, flush: false, cancellation: cancellation);
+                        await ReadMicToAsync(position, flush: false);
                     }
                     // The delay reuses RingSeconds, so the pump polls about every 20 ms; changing
                     // the ring length also changes this poll interval.
@@ -310,7 +312,11 @@ namespace VoiceEngine.Speech {
                 _sessionReady = NewCompletion<bool>();
                 _sessionConfigured = false;
                 using (var timeout = new CancellationTokenSource(ConnectTimeoutMs)) {
-                    await socket.ConnectAsync(new Uri(Endpoint), timeout.Token);
+                    // OPENAI_BASE_URL, when set, stands for https://api.openai.com/v1 (a local stand-in); its
+                    // http/https scheme becomes ws/wss.
+                    string baseUrl = EnvApiKey.Resolve("OPENAI_BASE_URL");
+                    string endpoint = baseUrl == null ? Endpoint : "ws" + baseUrl.TrimEnd('/').Substring(4) + "/realtime?intent=transcription";
+                    await socket.ConnectAsync(new Uri(endpoint), timeout.Token);
                 }
                 // The receive loop must be running before session.update is sent, or the
                 // session.updated reply that completes _sessionReady would never be read.

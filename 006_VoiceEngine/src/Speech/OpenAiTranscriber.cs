@@ -71,7 +71,9 @@ namespace VoiceEngine.Speech
             if (!string.IsNullOrWhiteSpace(prompt)) form.Add(new MultipartFormDataSection("prompt", prompt));
             foreach (string language in languages) form.Add(new MultipartFormDataSection("languages[]", language));
             foreach (string keyword in keywords) form.Add(new MultipartFormDataSection("keywords[]", keyword));
-            using var request = UnityWebRequest.Post(Endpoint, form);
+            // OPENAI_BASE_URL, when set, stands for https://api.openai.com/v1 (a local stand-in).
+            string endpoint = EnvApiKey.Resolve("OPENAI_BASE_URL") is string baseUrl ? baseUrl.TrimEnd('/') + "/audio/transcriptions" : Endpoint;
+            using var request = UnityWebRequest.Post(endpoint, form);
             request.timeout = 30;
             request.SetRequestHeader("Authorization", "Bearer " + _apiKey);
 
