@@ -31,6 +31,7 @@ namespace Lanmera.Player
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void Install()
         {
+            MultiplayerBootstrap.EnsureInstalled();
             if (MultiplayerBootstrap.IsServerProcess ||
                 FindFirstObjectByType<ContentCaptureController>() != null)
             {

@@ -144,6 +144,7 @@ namespace Lanmera.Player
             // Local clients and dedicated servers share one bootstrap path. Let the server
             // own SIGTERM normally; otherwise its graceful command-line shutdown is consumed
             // by this presentation-only menu and the server can be force-killed by the OS.
+            MultiplayerBootstrap.EnsureInstalled();
             if (MultiplayerBootstrap.IsServerProcess ||
                 MultiplayerBootstrap.IsPresentationOnlyScene ||
                 FindFirstObjectByType<PlaytestMenu>() != null)
@@ -185,7 +186,7 @@ namespace Lanmera.Player
             }
 
             // Voice owns its own Esc request.
-            if (LocalInputModalGate.IsActive(LocalInputModal.Voice))
+            if (LocalInputModalGate.IsActive(LocalInputModal.CommandConsole))
             {
                 return;
             }
@@ -207,7 +208,7 @@ namespace Lanmera.Player
         {
             // Camera owns cursor lock, but multiple modals may be open at once. Cursor is freed if
             // any higher-priority modal remains (e.g. Camp closing while menu is still open).
-            LocalInputModalGate.Set(LocalInputModal.PlaytestMenu, open);
+            LocalInputModalGate.Set(LocalInputModal.EscapeMenu, open);
             if (open)
             {
                 Cursor.lockState = CursorLockMode.None;
@@ -236,7 +237,7 @@ namespace Lanmera.Player
 
             // Drawn only while this menu is the topmost modal. A modal above it hides the window
             // without closing it.
-            if (!_state.IsOpen || !LocalInputModalGate.IsTopmost(LocalInputModal.PlaytestMenu))
+            if (!_state.IsOpen || !LocalInputModalGate.IsTopmost(LocalInputModal.EscapeMenu))
             {
                 return;
             }
@@ -481,7 +482,7 @@ namespace Lanmera.Player
             // directly rather than racing it through the seed arbitration.
             foreach (var subsystem in IxdaNo.AiSubsystems.All)
             {
-                _aiSelection.TrySelect(subsystem, applied.IdFor(subsystem));
+                _aiSelection.TrySelect(subsystem, applied.IdFor(subsystem), null);
             }
             // Drains the change flag so this sync is not later published as a user change.
             _aiSelection.TakeChanged();
@@ -567,7 +568,7 @@ namespace Lanmera.Player
         private void OnDestroy()
         {
             // Clears the menu's modal so a destroyed menu cannot keep local input blocked.
-            LocalInputModalGate.Set(LocalInputModal.PlaytestMenu, false);
+            LocalInputModalGate.Set(LocalInputModal.EscapeMenu, false);
         }
     }
 }

@@ -66,11 +66,11 @@ namespace Lanmera.Player
             }
             // Predict what the session will start as from the inputs held at launch.
             var inputs = new SessionStartInputs(
-                isEditor: false,
-                isServerHost: MultiplayerBootstrap.IsMultiplayerProcess,
-                hasSinglePlayerFlag: SessionStartPlanner.HasSinglePlayerFlag(System.Environment.GetCommandLineArgs()),
-                autostartEnv: System.Environment.GetEnvironmentVariable("LANMERA_AUTOSTART"),
-                editorAutoStart: EditorAutoStartEnabled);
+                isDedicatedServer: false,
+                autoJoin: MultiplayerBootstrap.IsMultiplayerProcess,
+                commandLineSinglePlayer: SessionStartPlanner.HasSinglePlayerFlag(System.Environment.GetCommandLineArgs()),
+                autoStartEnvironmentValue: System.Environment.GetEnvironmentVariable("LANMERA_AUTOSTART"),
+                editorAutoStartSinglePlayer: EditorAutoStartEnabled);
             var startPlan = SessionStartPlanner.Resolve(inputs);
             var state = SessionStartGate.Install(startPlan);
 
@@ -135,7 +135,7 @@ namespace Lanmera.Player
 
             // The connect step runs at most once per Begin; after an attempt the status line is
             // left as that attempt set it instead of being overwritten by the flow's line.
-            if (_soloFlow.State == SoloSessionFlowState.Connecting && !_soloConnectAttempted)
+            if (_soloFlow.State == SoloSessionFlowState.ReadyToConnect && !_soloConnectAttempted)
                 StartAllocatedSoloSession();
             else if (!_soloConnectAttempted)
                 _status = _soloFlow.StatusLine;
@@ -189,14 +189,14 @@ namespace Lanmera.Player
 
             // Index 0 is Single Player and 1 is Multiplayer, matching the order of the labels
             // passed to SelectionGrid.
-            var currentIndex = _state.HighlightedChoice == SessionStartMode.Multiplayer ? 1 : 0;
+            var currentIndex = _state.HighlightedChoice == SessionStartMode.MultiplayerJoin ? 1 : 0;
             var newIndex = GUILayout.SelectionGrid(currentIndex, new[] { "Single Player", "Join Multiplayer Session" }, 1, ChoiceStyle(), GUILayout.Height(96f));
             if (newIndex != currentIndex)
-                _state.Highlight(newIndex == 1 ? SessionStartMode.Multiplayer : SessionStartMode.SinglePlayer);
+                _state.Highlight(newIndex == 1 ? SessionStartMode.MultiplayerJoin : SessionStartMode.SinglePlayer);
 
             GUILayout.Space(6f);
             GUILayout.Label(
-                _state.HighlightedChoice == SessionStartMode.Multiplayer
+                _state.HighlightedChoice == SessionStartMode.MultiplayerJoin
                     ? "Take one tribe on the shared island against the other chiefs. The next screen asks for the server, invite code, and session size."
                     : "The whole island is yours: your five hominids, the FirstNight scenario, and the day/night clock.",
                 SubtitleStyle());
@@ -289,7 +289,6 @@ namespace Lanmera.Player
             else
             {
                 StopMicCapture();
-                if (!_state.ChooseMultiplayer()) return;
                 if (!MultiplayerBootstrap.StartMultiplayerClient())
                 {
                     _status = "Could not start multiplayer networking. Check the logs, or restart and choose Single Player.";
@@ -298,6 +297,7 @@ namespace Lanmera.Player
                     RestartMicProbe();
                     return;
                 }
+                if (!_state.ChooseMultiplayer()) return;
             }
 
             // _closing is set before Destroy so Update, RunMicPreflight and RestartMicProbe stop
@@ -329,7 +329,7 @@ namespace Lanmera.Player
         // True while the online solo flow is still looking for an island.
         bool IsOnlineSoloBusy => _soloFlow != null
             && (_soloFlow.State == SoloSessionFlowState.Allocating
-                || _soloFlow.State == SoloSessionFlowState.RetryWaiting);
+                || _soloFlow.State == SoloSessionFlowState.Backoff);
 
         void BeginOnlineSoloAllocation()
         {
@@ -367,7 +367,7 @@ namespace Lanmera.Player
 
             // The ticket is kept only when the flow accepted it for connecting; any other outcome
             // drops it so a stale address cannot be used.
-            _soloTicket = _soloFlow.State == SoloSessionFlowState.Connecting ? result : null;
+            _soloTicket = _soloFlow.State == SoloSessionFlowState.ReadyToConnect ? result : null;
         }
 
         void StartAllocatedSoloSession()
@@ -499,7 +499,7 @@ namespace Lanmera.Player
                 return MicPreflightUi.Heard(_micReport?.DeviceName
                     ?? MicPreflight.DefaultDeviceName);
             // Before the first verdict, the cached hardware presence is the fallback.
-            if (!_hasMicDevice) return MicPreflightUi.Compose(MicSignalVerdict.NoHardware, null, null, IsMacOs);
+            if (!_hasMicDevice) return MicPreflightUi.Compose(MicSignalVerdict.NoDevice, null, null, IsMacOs);
             return MicPreflightUi.Idle();
         }
 
@@ -520,9 +520,9 @@ namespace Lanmera.Player
             var style = new GUIStyle(GUI.skin.label) { fontSize = 12, fontStyle = FontStyle.Bold, wordWrap = true };
             style.normal.textColor = severity switch
             {
-                MicUiSeverity.Good => new Color(0.55f, 0.9f, 0.55f),
+                MicUiSeverity.Ok => new Color(0.55f, 0.9f, 0.55f),
                 MicUiSeverity.Checking => new Color(0.99f, 0.75f, 0.3f),
-                MicUiSeverity.Bad => new Color(0.95f, 0.42f, 0.36f),
+                MicUiSeverity.Blocking => new Color(0.95f, 0.42f, 0.36f),
                 _ => new Color(0.78f, 0.76f, 0.7f) // Idle: the neutral cream the menu uses elsewhere.
             };
             return style;

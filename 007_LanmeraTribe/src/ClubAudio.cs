@@ -196,6 +196,14 @@ namespace Lanmera.Tribe
     }
 
     /// <summary>
+    /// Marks a strike receiver whose reaction is cosmetic only, so it still applies locally when
+    /// combat is routed elsewhere.
+    /// </summary>
+    public interface ICosmeticStrikeReceiver
+    {
+    }
+
+    /// <summary>
     /// Marks a flesh proxy: a connecting blow on it reads as a creature hit with person
     /// impact sound, but applies nothing.
     /// </summary>

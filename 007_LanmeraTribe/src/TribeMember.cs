@@ -191,12 +191,12 @@ public sealed class TribeMember : MonoBehaviour
         }
 
         var decision = FollowLogic.Decide(chiefTarget, memberPosition, _lastFollowTarget);
-        if (decision == FollowDecision.Move
+        if (decision == FollowDecision.RepathTo
             && SetDestination(_follow.position))
         {
             _lastFollowTarget = chiefTarget;
         }
-        else if (decision == FollowDecision.StopNear)
+        else if (decision == FollowDecision.Halt)
         {
             ResetPath();
         }
@@ -204,7 +204,7 @@ public sealed class TribeMember : MonoBehaviour
 
     private void UpdateJob()
     {
-        if (_jobKind == TribeJobKind.None || _jobStage == TribeJobStage.Done) return;
+        if (_jobKind == TribeJobKind.None || _jobStage == TribeJobStage.Arrived) return;
 
         if (_jobKind == TribeJobKind.Hunt)
         {
@@ -213,7 +213,7 @@ public sealed class TribeMember : MonoBehaviour
         }
 
         // Dwell time builds up only while dwelling and is reset to 0 on entering that stage.
-        if (_jobStage == TribeJobStage.Dwelling) _jobDwellElapsed += Time.deltaTime;
+        if (_jobStage == TribeJobStage.HarvestDwell) _jobDwellElapsed += Time.deltaTime;
         bool destinationReached = _jobDestinationIssued && HasArrived();
         // A travel leg that lost its path or never completed it ends the job, unless the member
         // already stands at its destination.
@@ -234,12 +234,12 @@ public sealed class TribeMember : MonoBehaviour
         _jobStage = nextStage;
         switch (_jobStage)
         {
-            case TribeJobStage.Dwelling:
+            case TribeJobStage.HarvestDwell:
                 _jobDwellElapsed = 0f;
                 ResetPath();
                 break;
 
-            case TribeJobStage.TransitToCamp:
+            case TribeJobStage.ToCamp:
                 // The node is harvested only when leaving for camp, at most 3 per trip; an emptied
                 // node gives 0 and the job still carries on.
                 Carry(_jobResource, _gatherNode == null ? 0 : _gatherNode.Harvest(3));
@@ -248,11 +248,11 @@ public sealed class TribeMember : MonoBehaviour
                 if (!_jobDestinationIssued) CancelJob();
                 break;
 
-            case TribeJobStage.Depositing:
+            case TribeJobStage.Deposit:
                 CompleteGatherJob();
                 break;
 
-            case TribeJobStage.Done:
+            case TribeJobStage.Arrived:
                 CompleteScoutJob();
                 break;
         }
@@ -270,12 +270,13 @@ public sealed class TribeMember : MonoBehaviour
         var decision = HuntLogic.Decide(
             Point(transform.position),
             Point(_huntTarget.transform.position),
-            _lastHuntDestination);
-        if (decision == HuntDecision.StrikeNow)
+            _lastHuntDestination,
+            _jobDestinationIssued && HasArrived());
+        if (decision == HuntDecision.Strike)
         {
             KillHuntTarget();
         }
-        else if (decision == HuntDecision.MoveToTarget)
+        else if (decision == HuntDecision.Repath)
         {
             if (!IssueHuntDestination()) CancelJob();
         }
@@ -333,7 +334,7 @@ public sealed class TribeMember : MonoBehaviour
         ClientTelemetryRegistry.Record("boar_killed", new JObject
         {
             ["boar_id"] = boarId, ["cause"] = "hunt"
-        });
+        }, null);
         StopTask();
     }
 
@@ -393,7 +394,7 @@ public sealed class TribeMember : MonoBehaviour
     private void ClearJob()
     {
         _jobKind = TribeJobKind.None;
-        _jobStage = TribeJobStage.Accept;
+        _jobStage = TribeJobStage.None;
         _gatherNode = null;
         _huntTarget = null;
         _lastHuntDestination = default;
@@ -445,10 +446,10 @@ public sealed class TribeMember : MonoBehaviour
 
     private bool DestinationFailed()
     {
-        bool travelStage = _jobStage == TribeJobStage.TransitToNode
-            || _jobStage == TribeJobStage.TransitToCamp
-            || _jobStage == TribeJobStage.ScoutMove
-            || _jobStage == TribeJobStage.HuntTransit;
+        bool travelStage = _jobStage == TribeJobStage.ToNode
+            || _jobStage == TribeJobStage.ToCamp
+            || _jobStage == TribeJobStage.ToPoint
+            || _jobStage == TribeJobStage.ToPrey;
         // Only travel stages with an issued destination count; a pending path is not treated as
         // failed yet.
         if (!travelStage || !_jobDestinationIssued || _agent == null || !_agent.enabled
