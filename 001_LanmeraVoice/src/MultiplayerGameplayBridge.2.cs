@@ -701,10 +701,10 @@ public sealed partial class MultiplayerGameplayBridge : MonoBehaviour, IAuthorit
             _bugProxySeen[entity.LogicalIndex] = true;
             // A live, non-dormant bug only moves when the motion store has a sample for it; with
             // no sample it keeps its last position and visibility.
-            if (entity.Lifecycle == EntityLifecycleState.Live && !entity.Dormant)
+            if (entity.Lifecycle == EntityLifecycleState.Alive && !entity.Dormant)
             {
                 var pose = default(EntityMotionPose);
-                if (_motionStore.TrySample(entity.Id, ref pose))
+                if (_motionStore.TrySample(entity.Id, out pose))
                 {
                     if (!proxy.gameObject.activeSelf)
                         proxy.gameObject.SetActive(true);

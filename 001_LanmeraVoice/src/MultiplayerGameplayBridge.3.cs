@@ -69,7 +69,7 @@ namespace Lanmera.Voice
             {
                 proxy = CreateProxyFromArchetype(
                     MultiplayerGameplayBridge.ProxyArchetypes.Bug,
-                    $"Network Bug ({bugIndex})");
+                    $"Network Bug ({bugIndex})", default);
             }
             _bugProxies[bugIndex] = proxy.transform;
             return proxy.transform;
@@ -131,7 +131,7 @@ namespace Lanmera.Voice
             // over from an earlier session.
             ResetServerCombatAdmission();
             _match = new AuthoritativeIslandMatch(
-                MultiplayerIslandLayout.ForSessionKind(SessionKind.Local),
+                MultiplayerIslandLayout.ForSessionKind(SessionKind.Solo),
                 AuthoritativeHordeConfig.FromEnvironment());
             // The scene must be prepared before the collision world is built from it, and
             // presentation physics is isolated only after that world exists.
@@ -162,8 +162,8 @@ namespace Lanmera.Voice
                 _match,
                 _host,
                 combatActions: _combatActions,
-                combatResultCapacity: MaxServerCommandMarkers,
-                isParticipantAuthorized: IsCurrentParticipantLease);
+                chiefInputQueueCapacity: MaxServerCommandMarkers,
+                participantLeaseValidator: IsCurrentParticipantLease);
             _replicationV10 = new AuthoritativeReplicationV10Runtime(
                 _match, _host, 1);
             _replicationV10.PeerFaulted += (connectionId, exception) =>
@@ -173,7 +173,7 @@ namespace Lanmera.Voice
             // already counts it in the roster.
             _serverRuntime.TryEnqueuePresenceChange(
                 MultiplayerBootstrap.LocalFactionId,
-                SlotPresence.Occupied);
+                SlotPresence.Human);
 
             // One ordinary host tick makes the initial roster, territory, role and
             // authoritative entity state readable before the loopback baseline below.
@@ -197,7 +197,7 @@ namespace Lanmera.Voice
                     ProtocolVersion = 13,
                     MatchEpoch = _match.MatchEpoch,
                     LayoutId = _match.LayoutId,
-                    SessionKind = SessionKinds.WireName(SessionKind.Local),
+                    SessionKind = SessionKinds.WireName(SessionKind.Solo),
                     FactionId = _localParticipant.FactionId,
                     ParticipantId = _localParticipant.ParticipantId,
                     TargetPlayerCount = MultiplayerBootstrap.LocalTargetPlayerCount
@@ -345,7 +345,7 @@ namespace Lanmera.Voice
             for (int i = 0; i < _motionIdScratch.Count; i++)
             {
                 ReplicationV10ClientEntity entity = _motionIdScratch[i];
-                if (entity.Lifecycle != EntityLifecycleState.Active)
+                if (entity.Lifecycle != EntityLifecycleState.Alive)
                 {
                     continue;
                 }
@@ -363,7 +363,7 @@ namespace Lanmera.Voice
                     _chiefMotionIds[entity.Owner.FactionId] = entity.Id;
                     continue;
                 }
-                if (entity.Kind != AuthoritativeEntityKind.Member)
+                if (entity.Kind != AuthoritativeEntityKind.TribeMember)
                 {
                     continue;
                 }
@@ -562,7 +562,7 @@ namespace Lanmera.Voice
                 MatchEpoch = _snapshot?.MatchEpoch ?? _match?.MatchEpoch ?? "",
                 ActionSequence = checked(++_clientActionSequence),
                 ClientTick = localNow,
-                Kind = CombatActionKind.MeleeSwing,
+                Kind = CombatActionKind.ClubSwing,
                 Yaw = yaw,
                 Pitch = pitch,
                 Aim = Quaternion.Euler(pitch, yaw, 0f) * Vector3.forward
@@ -736,7 +736,7 @@ namespace Lanmera.Voice
                             false,
                             GetClientChiefCollision(null));
                     _lastReconciledSimulationTick = sample.Tick;
-                    if (adopted.Kind == ReconciliationKind.Discontinuity)
+                    if (adopted.Kind == ReconciliationKind.Hard)
                     {
                         _visualCorrectionOffset = Vector3.zero;
                         _visualCorrectionRemaining = 0f;
@@ -759,7 +759,7 @@ namespace Lanmera.Voice
                         ChiefMotor.IsValid(_predictedChief))
                     {
                         SetChiefTransform(_predictedChiefTransform,
-                            adopted.Kind == ReconciliationKind.Discontinuity ?
+                            adopted.Kind == ReconciliationKind.Hard ?
                                 _predictedChief.Position :
                                 previousVisual);
                     }
@@ -826,7 +826,7 @@ namespace Lanmera.Voice
             // leaves the input clock with nothing valid to replay from. It is re-anchored at the
             // sample tick.
             if (teleport || authorityAhead ||
-                (result.Kind == ReconciliationKind.Discontinuity &&
+                (result.Kind == ReconciliationKind.Hard &&
                  _predictionHistory.Count == 0))
             {
                 _ownerClockRebaseCount++;
@@ -908,26 +908,26 @@ namespace Lanmera.Voice
                     $"visual={replayDisplacement:0.000} " +
                     $"authTick={sample.Tick}");
             }
-            if (teleport || (result.Kind == ReconciliationKind.Discontinuity &&
+            if (teleport || (result.Kind == ReconciliationKind.Hard &&
                              _predictionHistory.Count == 0))
             {
                 ScheduleAuthoritativeYaw(authoritative.Yaw);
             }
-            else if (result.Kind == ReconciliationKind.Discontinuity)
+            else if (result.Kind == ReconciliationKind.Hard)
             {
                 ScheduleAuthoritativeYaw(_predictedChief.Yaw);
             }
-            if (result.Kind == ReconciliationKind.Discontinuity &&
+            if (result.Kind == ReconciliationKind.Hard &&
                 !ackVerticalSettle)
             {
                 _ownerHardCorrectionCount++;
-                // A teleport is reported as a discontinuity. Otherwise an invalid authoritative
-                // state explains the reset, and failing that the history was incomplete.
+                // A teleport is reported as such. Otherwise an invalid authoritative state explains
+                // the reset, and failing that the correction was over one metre.
                 OwnerForcedResetReason reason = teleport ?
-                    OwnerForcedResetReason.Discontinuity :
+                    OwnerForcedResetReason.AuthoritativeTeleport :
                     (!ChiefMotor.IsValid(authoritative) ?
-                        OwnerForcedResetReason.InvalidAuthoritativeMotorState :
-                        OwnerForcedResetReason.IncompleteHistory);
+                        OwnerForcedResetReason.InvalidAuthoritativeState :
+                        OwnerForcedResetReason.CorrectionOverOneMeter);
                 _ownerForcedResetCount++;
                 _ownerForcedResetReasons[(int)reason]++;
                 _visualCorrectionOffset = Vector3.zero;
@@ -950,7 +950,7 @@ namespace Lanmera.Voice
                 // Only a hard, non-vertical correction snaps the transform. A vertical settle
                 // keeps the current visual.
                 SetChiefTransform(_predictedChiefTransform,
-                    result.Kind == ReconciliationKind.Discontinuity &&
+                    result.Kind == ReconciliationKind.Hard &&
                     !ackVerticalSettle
                     ? _predictedChief.Position
                     : currentVisualMotion);

@@ -124,7 +124,7 @@ namespace Lanmera.Voice
             // At most four steps run per frame. The deficit is the number of due steps left unrun,
             // and only its growth since the last frame adds to the skipped counter, so an
             // unchanged backlog is not counted twice.
-            int steps = _ownerInputClock.StepsDue(estimatedServerTime, maxSteps: 4, out int deficit);
+            int steps = _ownerInputClock.StepsDue(estimatedServerTime, maximumSteps: 4, out int deficit);
             _predictionStepsSkipped += Math.Max(0, deficit - _lastPredictionDeficit);
             _lastPredictionDeficit = deficit;
             IChiefMotorCollision clientCollision = GetClientChiefCollision(chief);
@@ -789,7 +789,7 @@ namespace Lanmera.Voice
                         messageName = ReplicationBaselineMessage;
                         delivery = NetworkDelivery.ReliableSequenced;
                         break;
-                    case ReplicationV10TransportChannel.StateDelta:
+                    case ReplicationV10TransportChannel.Delta:
                         messageName = ReplicationDeltaMessage;
                         delivery = NetworkDelivery.ReliableSequenced;
                         break;
@@ -842,7 +842,7 @@ namespace Lanmera.Voice
             _assignmentKindsByFaction[factionId] = assignmentKind;
             _serverRuntime.TryEnqueuePresenceChange(
                 factionId,
-                SlotPresence.Available);
+                SlotPresence.Human);
             if (joinedMidCombat)
             {
                 // A chief joining mid-combat is marked discontinuous, so its motion is not
@@ -894,7 +894,7 @@ namespace Lanmera.Voice
                 anyPublished = true;
                 if (_telemetryMatchStarted)
                 {
-                    bool isReconnect = pending.AssignmentKind == JoinAssignmentKind.Reconnected;
+                    bool isReconnect = pending.AssignmentKind == JoinAssignmentKind.Reconnect;
                     string reason = AssignmentReason(pending.AssignmentKind);
                     RecordParticipant(isReconnect
                             ? "participant_reconnected"

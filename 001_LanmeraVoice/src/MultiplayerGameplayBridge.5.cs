@@ -41,10 +41,10 @@ namespace Lanmera.Voice
                 }
 
                 // A countdown counts as cancelled only when it leaves Countdown for something
-                // other than Running, for example falling back to Lobby. Countdown to Running is a
+                // other than Active, for example falling back to Lobby. Countdown to Active is a
                 // normal start and is not counted.
                 if (_observedServerPhase == SessionPhase.Countdown
-                    && phase != SessionPhase.Running
+                    && phase != SessionPhase.Active
                     && phase != SessionPhase.Countdown)
                 {
                     _countdownCancellations++;
@@ -168,7 +168,7 @@ namespace Lanmera.Voice
                 // session still records that peer owning the faction.
                 _serverRuntime.TryEnqueuePresenceChange(
                     factionId,
-                    SlotPresence.AiControlled);
+                    SlotPresence.BotIdle);
             }
 
             // Disconnects before the telemetry match begins produce no participant event.
@@ -188,26 +188,26 @@ namespace Lanmera.Voice
             if (worldEvent == null) return;
             switch (worldEvent.Kind)
             {
-                case AuthoritativeWorldEventKind.PathFailure:
+                case AuthoritativeWorldEventKind.MemberMovementBlocked:
                     DeliverOwnerNotice(
                         worldEvent,
                         worldEvent.Subject + " cannot reach " +
                         worldEvent.Detail + ", chief.");
                     break;
-                case AuthoritativeWorldEventKind.ResourceSatisfaction:
+                case AuthoritativeWorldEventKind.MemberGatherCameUpEmpty:
                     DeliverOwnerNotice(
                         worldEvent,
                         worldEvent.Subject + " finds no " +
                         worldEvent.Detail + " left, chief.");
                     break;
-                case AuthoritativeWorldEventKind.BoarDeath:
+                case AuthoritativeWorldEventKind.BoarKilled:
                     if (_telemetryMatchStarted)
                     {
                         _telemetry.Record("boar_killed", new JObject
                         {
                             ["boar_id"] = worldEvent.Subject,
                             ["cause"] = worldEvent.Detail
-                        }, eventTick: worldEvent.SimulationTick);
+                        }, serverTick: worldEvent.SimulationTick);
                     }
                     break;
             }
@@ -241,7 +241,7 @@ namespace Lanmera.Voice
             // not deferred.
             if (_network == null
                 || !TryGetServerSlot(factionId, out FactionSlot slot)
-                || slot.Presence != SlotPresence.Connected
+                || slot.Presence != SlotPresence.Human
                 || !slot.ClientId.HasValue)
             {
                 return;
@@ -321,7 +321,7 @@ namespace Lanmera.Voice
             // generation, be published.
             _lastMatchStartGeneration = 0;
             _pendingMatchStartPublicationGeneration = 0;
-            _observedServerPhase = SessionPhase.None;
+            _observedServerPhase = SessionPhase.Empty;
             _lobbyWaitSeconds = 0;
             _countdownStarts = 0;
             _countdownCancellations = 0;
@@ -393,7 +393,7 @@ namespace Lanmera.Voice
                 ["selected_by"] = "leader",
                 ["roster_version"] = 3,
                 ["ai_stack_id"] = stack.StackId
-            }, eventTick: ServerTick);
+            }, serverTick: ServerTick);
             // Match-start roster is authoritative from the accepted host slot
             // table, captured after capacity clamping and before this tick.
             IReadOnlyList<FactionSlot> slots = session.Slots;
@@ -407,7 +407,7 @@ namespace Lanmera.Voice
                 FactionSlot slot = slots[factionId];
                 // Only connected slots with a client id are reported. AI-held and empty slots
                 // produce no join record.
-                if (slot.Presence != SlotPresence.Connected) continue;
+                if (slot.Presence != SlotPresence.Human) continue;
                 if (slot.ClientId.HasValue)
                 {
                     RecordParticipant(
@@ -727,7 +727,7 @@ namespace Lanmera.Voice
             }
 
             AuthoritativeCommandResolution resolution = null;
-            while (_serverRuntime.TryDequeueResult(ref resolution))
+            while (_serverRuntime.TryDequeueResult(out resolution))
             {
                 if (resolution?.Result == null) continue;
                 if (resolution.Recipient == null) continue;
@@ -751,7 +751,7 @@ namespace Lanmera.Voice
             }
 
             AuthoritativeEventEnvelope scenarioEvent = null;
-            while (_serverRuntime.TryDequeueEvent(ref scenarioEvent))
+            while (_serverRuntime.TryDequeueEvent(out scenarioEvent))
             {
                 if (scenarioEvent == null) continue;
                 int audienceFactionId = scenarioEvent.AudienceFactionId;
@@ -771,7 +771,7 @@ namespace Lanmera.Voice
                 if (!TryGetServerSlot(
                         audienceFactionId,
                         out FactionSlot slot)
-                    || slot.Presence != SlotPresence.Connected
+                    || slot.Presence != SlotPresence.Human
                     || slot.ClientId == null
                     || _replicationV10 == null
                     || !_replicationV10.IsBaselineAcknowledged(slot.ClientId.Value))
@@ -797,7 +797,7 @@ namespace Lanmera.Voice
 
             AuthoritativeWorldEvent worldEvent = null;
             while (_serverRuntime.TryDequeueWorldEvent(
-                ref worldEvent))
+                out worldEvent))
             {
                 DeliverAuthoritativeWorldEvent(worldEvent);
             }
@@ -812,7 +812,7 @@ namespace Lanmera.Voice
         private void FlushPendingScenarioEvents(ulong clientId, int factionId)
         {
             if (!TryGetServerSlot(factionId, out FactionSlot slot)
-                || slot.Presence != SlotPresence.Connected
+                || slot.Presence != SlotPresence.Human
                 || slot.ClientId != clientId) return;
             _pendingScenarioEvents.Drain(
                 factionId,

@@ -22,7 +22,7 @@ namespace Lanmera.Voice
                 MatchEpoch = _match?.MatchEpoch ?? string.Empty,
                 RequestId = requestId,
                 Authorization =
-                    CommandAuthorizationResult.Executed.ToString(),
+                    CommandAuthorizationResult.Accepted.ToString(),
                 Executed = true,
                 RejectionCode = string.Empty,
                 Report = report,
@@ -64,7 +64,7 @@ namespace Lanmera.Voice
             FactionSlot slot = session.Slots[participant.FactionId];
             // All four fields must match the connected slot. A stale lease from an earlier
             // connection of the same faction differs in generation or client id and is refused.
-            return slot.Presence == SlotPresence.Connected &&
+            return slot.Presence == SlotPresence.Human &&
                    slot.ClientId == participant.ConnectionId &&
                    slot.LeaseGeneration == participant.LeaseGeneration &&
                    string.Equals(
@@ -193,14 +193,14 @@ namespace Lanmera.Voice
         {
             if (_serverRuntime == null)
                 return;
-            // A single result value is reused by ref across the whole drain loop. Each case reads
+            // A single result value is reused across the whole drain loop. Each case reads
             // only the fields relevant to its kind.
             AuthoritativeCombatActionResult result = default;
-            while (_serverRuntime.TryDequeueCombatResult(ref result))
+            while (_serverRuntime.TryDequeueCombatResult(out result))
             {
                 switch (result.Kind)
                 {
-                    case CombatActionResultKind.Executed:
+                    case CombatActionResultKind.Accepted:
                         if (_telemetryMatchStarted)
                             _telemetry.Record("combat_swing",
                                 new JObject
@@ -251,7 +251,7 @@ namespace Lanmera.Voice
                         Debug.Log($"[combat] swing dropped: {drop} " +
                                   $"(faction {result.FactionId}, action {result.ActionSequence})");
                         break;
-                    case CombatActionResultKind.HitApplied:
+                    case CombatActionResultKind.Hit:
                         var targetKind = CombatTargetKindLabel(result.Target.Kind);
                         var targetLabel = CombatTargetLabel(result.Target);
                         if (_telemetryMatchStarted)
@@ -290,8 +290,8 @@ namespace Lanmera.Voice
                 CombatActionRejection.DuplicateOrStale => "duplicate_or_stale",
                 CombatActionRejection.FutureTick => "future_tick",
                 CombatActionRejection.TooOldTick => "too_old_tick",
-                CombatActionRejection.SessionNotActive => "session_not_active",
-                CombatActionRejection.Incapacitated => "incapacitated",
+                CombatActionRejection.SessionNotPlayable => "session_not_active",
+                CombatActionRejection.ChiefCannotAct => "incapacitated",
                 CombatActionRejection.ImplausibleAim => "implausible_aim",
                 CombatActionRejection.Cooldown => "cooldown",
                 CombatActionRejection.QueueFull => "queue_full",
@@ -306,9 +306,9 @@ namespace Lanmera.Voice
             targetKind switch
             {
                 AuthoritativeCombatTargetKind.Boar => "boar",
-                AuthoritativeCombatTargetKind.Caveman => "member",
-                AuthoritativeCombatTargetKind.Chief => "chief",
-                AuthoritativeCombatTargetKind.ConstructionSite => "member",
+                AuthoritativeCombatTargetKind.NpcMember => "member",
+                AuthoritativeCombatTargetKind.HumanChief => "chief",
+                AuthoritativeCombatTargetKind.HumanMember => "member",
                 _ => "unknown"
             };
 
@@ -321,10 +321,10 @@ namespace Lanmera.Voice
             {
                 AuthoritativeCombatTargetKind.Boar =>
                     AuthoritativeIslandMatch.BoarEntityId(target.TargetIndex),
-                AuthoritativeCombatTargetKind.Chief =>
+                AuthoritativeCombatTargetKind.HumanChief =>
                     $"f{target.FactionId}/chief",
-                AuthoritativeCombatTargetKind.Caveman or
-                AuthoritativeCombatTargetKind.ConstructionSite =>
+                AuthoritativeCombatTargetKind.NpcMember or
+                AuthoritativeCombatTargetKind.HumanMember =>
                     $"f{target.FactionId}/member-{target.TargetIndex}",
                 _ => target.Id.ToString()
             };
@@ -811,7 +811,7 @@ namespace Lanmera.Voice
                     ["command_id"] = requestId,
                     ["verb"] = verb,
                     ["target_kind"] = targetKind
-                });
+                }, null);
         }
 
         public static string LocalMatchEpoch =>

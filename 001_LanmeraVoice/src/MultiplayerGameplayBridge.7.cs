@@ -121,9 +121,9 @@ namespace Lanmera.Voice
                 }
                 var name = rosterNames != null && factionId < rosterNames.Length && !string.IsNullOrWhiteSpace(rosterNames[factionId])
                     ? rosterNames[factionId] : "name unavailable";
-                // Presence comes from the snapshot first, then the roster array, and is Reserved
+                // Presence comes from the snapshot first, then the roster array, and is Empty
                 // if neither has the slot.
-                var presence = faction?.Presence ?? (rosterPresence != null && factionId < rosterPresence.Length ? rosterPresence[factionId] : SlotPresence.Reserved);
+                var presence = faction?.Presence ?? (rosterPresence != null && factionId < rosterPresence.Length ? rosterPresence[factionId] : SlotPresence.Empty);
                 builder.Append(DisplayColorName(colorKey, factionId)).Append(": ").Append(name).Append(" - ").Append(presence);
             }
             return builder.ToString();

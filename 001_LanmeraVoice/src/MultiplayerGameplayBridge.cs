@@ -487,14 +487,14 @@ namespace Lanmera.Voice
             switch (reason)
             {
                 case ChiefInputRejection.DuplicateOrOldSequence: return "duplicate_or_old_sequence";
-                case ChiefInputRejection.WrongAuthorityTick: return "late_tick";
-                case ChiefInputRejection.RetainedTickWindow: return "too_old";
-                case ChiefInputRejection.FutureAuthorityTick: return "future_tick";
+                case ChiefInputRejection.LateTick: return "late_tick";
+                case ChiefInputRejection.TooOld: return "too_old";
+                case ChiefInputRejection.FutureTick: return "future_tick";
                 case ChiefInputRejection.AxesNotNormalized: return "axes_not_normalized";
-                case ChiefInputRejection.InvalidIntentFlags: return "invalid_flags";
-                case ChiefInputRejection.RateLimited: return "jump_rate";
+                case ChiefInputRejection.InvalidFlags: return "invalid_flags";
+                case ChiefInputRejection.JumpRate: return "jump_rate";
                 case ChiefInputRejection.WorldBounds: return "world_bounds";
-                case ChiefInputRejection.InvalidMotorState: return "invalid_state";
+                case ChiefInputRejection.InvalidState: return "invalid_state";
                 default: return "unknown";
             }
         }
@@ -573,7 +573,7 @@ namespace Lanmera.Voice
                 "Lanmera",
                 _lastCommandStatus,
                 "network:" + response.RequestId,
-                response.Executed ? Delivery.Instantaneous : Delivery.Oral);
+                response.Executed ? Delivery.Urgent : Delivery.Normal);
             Debug.Log("[multiplayer command] request=" + response.RequestId +
                 " authorization=" + response.Authorization +
                 string.Format(" executed={0}: {1}", response.Executed, report));
@@ -593,7 +593,7 @@ namespace Lanmera.Voice
 
             _clientCommandsInFlight.Remove(requestId);
             bool policyRejected = string.Equals(response.Authorization,
-                CommandAuthorizationResult.Allowed.ToString(), StringComparison.OrdinalIgnoreCase);
+                CommandAuthorizationResult.Accepted.ToString(), StringComparison.OrdinalIgnoreCase);
             ClientTelemetryRegistry.Record("command_resolved", new JObject
             {
                 ["command_id"] = response.RequestId,

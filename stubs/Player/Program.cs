@@ -161,7 +161,8 @@ namespace StandInPlayer
                     Console.Out.Flush();
                     return;
                 case "where" when rest.Length > 0:
-                    var go = GameObject.Find(rest);
+                    // A name with '/' is a path to Find, as in the engine; an object so named is found by its name.
+                    var go = GameObject.Find(rest) ?? Array.Find(UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name == rest)?.gameObject;
                     Console.Out.WriteLine(go == null
                         ? rest + " not found"
                         : rest + " position " + Format(go.transform.position) + " facing " + Format(go.transform.forward));

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
@@ -9,15 +7,6 @@ namespace Lanmera.Tests
     /// <summary>Dedicated server and auto-join clients as separate Player processes on 127.0.0.1.</summary>
     public class MultiplayerJobTests
     {
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         static PlayerRun Server(int port, string extra = "--allow-insecure-localhost") =>
             new PlayerRun($"--server --join-code 1234 --listen-address 127.0.0.1 --port {port} -batchmode {extra}");
 
@@ -27,7 +16,7 @@ namespace Lanmera.Tests
         [Fact]
         public void DedicatedServer_ApprovesTwoClients_StartsTheMatch_AndRefusesAWrongCode()
         {
-            int port = FreePort();
+            int port = PlayerRun.FreePort();
             using var server = Server(port);
             Assert.True(server.WaitFor("dedicated server listening"), server.Output);
             using var first = Client(port, "1234");
@@ -45,7 +34,7 @@ namespace Lanmera.Tests
         [Fact]
         public void LobbyPlayerLeaving_KeepsTheOthersSeat_UntilTheLobbyReallyEmpties()
         {
-            int port = FreePort();
+            int port = PlayerRun.FreePort();
             using var server = Server(port);
             Assert.True(server.WaitFor("dedicated server listening"), server.Output);
             using var first = Client(port, "1234", "--allow-insecure-localhost --player-count 3");
@@ -74,7 +63,7 @@ namespace Lanmera.Tests
                 File.WriteAllText(Path.Combine(folder, "server.crt"), certificate.ExportCertificatePem());
                 File.WriteAllText(Path.Combine(folder, "server.key"), key.ExportPkcs8PrivateKeyPem());
             }
-            int port = FreePort();
+            int port = PlayerRun.FreePort();
             using var server = Server(port, $"--server-certificate {folder}/server.crt --server-private-key {folder}/server.key");
             Assert.True(server.WaitFor("dedicated server listening"), server.Output);
             using var trusted = Client(port, "1234", $"--certificate-authority {caPath} --server-common-name localhost");

@@ -27,6 +27,16 @@ namespace Lanmera.Tests
 
         public string Output { get { lock (_output) return _output.ToString(); } }
 
+        /// <summary>A port on 127.0.0.1 that nothing listens on now, so runs in parallel never meet.</summary>
+        public static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         public void Send(string line) { _process.StandardInput.WriteLine(line); _process.StandardInput.Flush(); }
 
         /// <summary>Waits until the output holds the text; false on time-out.</summary>

@@ -7,7 +7,7 @@ namespace Lanmera.Tests
         [Fact]
         public void Player_RunsTheGameHooksAndFrames_ThenQuits()
         {
-            using var run = new PlayerRun("--server --join-code 1234 --allow-insecure-localhost --listen-address 127.0.0.1 --port 17771");
+            using var run = new PlayerRun("--server --join-code 1234 --allow-insecure-localhost --listen-address 127.0.0.1 --port " + PlayerRun.FreePort());
             // SubsystemRegistration and AfterSceneLoad hooks of MultiplayerBootstrap and OceanBootstrap, then
             // MultiplayerBootstrap.Start on the first frame.
             Assert.True(run.WaitFor("dedicated server listening"), run.Output);
