@@ -302,10 +302,6 @@ namespace Lanmera.Networking
             long ticketExpiresAtEpochSeconds = 0)
         {
             if (Instance != null || IsMultiplayerProcess) { return false; }
-            _soloTicketAllocatorUrl = allocatorBaseUrl ?? string.Empty;
-            _soloTicketToken = allocatorToken ?? string.Empty;
-            _soloTicketId = ticketId ?? string.Empty;
-            _soloTicketExpiresAtEpochS = ticketExpiresAtEpochSeconds;
             MultiplayerConfiguration configuration;
             try
             {
@@ -316,6 +312,10 @@ namespace Lanmera.Networking
                 Debug.LogError($"[multiplayer] invalid startup configuration: {exception.Message}");
                 return false;
             }
+            _soloTicketAllocatorUrl = allocatorBaseUrl ?? string.Empty;
+            _soloTicketToken = allocatorToken ?? string.Empty;
+            _soloTicketId = ticketId ?? string.Empty;
+            _soloTicketExpiresAtEpochS = ticketExpiresAtEpochSeconds;
             // Any configuration held for the menu is dropped so it cannot start a second client
             // later.
             _deferredClientConfiguration = null;

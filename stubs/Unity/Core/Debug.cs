@@ -11,7 +11,8 @@ namespace UnityEngine
     {
         static readonly object s_Lock = new object();
 
-        public static bool isDebugBuild => true;
+        // The editor always runs as a debug build; the player here is a release build.
+        public static bool isDebugBuild => Application.isEditor;
 
         public static void Log(object message) => Write(LogType.Log, Text(message), string.Empty, null);
         public static void Log(object message, Object context) => Log(message);
