@@ -212,6 +212,7 @@ namespace Lanmera.Voice
             localSession.MotionBatchReceived += HandleMotionBatch;
             _sessionClient = localSession;
             _localSession = localSession;
+            EnsureClientTelemetry();
             // The connect call is waited on synchronously, which blocks the frame until the join
             // completes.
             _localSession.ConnectAsync(new JoinRequest(), CancellationToken.None)

@@ -532,6 +532,18 @@ namespace Lanmera.Voice
             }
         }
 
+        private void EnsureClientTelemetry()
+        {
+            if (_telemetryClient is null)
+            {
+                _telemetryClient = new PlaytestTelemetryClient(
+                    LanmeraTelemetryConfig.Load(),
+                    TelemetryConsent.PlayerName);
+                ClientTelemetryRegistry.Register(_telemetryClient);
+                PlaytestMenu.PrepareForQuitAsync = _telemetryClient.PrepareForExitAsync;
+            }
+        }
+
         private void TickServer()
         {
             EnsureServerMatch();

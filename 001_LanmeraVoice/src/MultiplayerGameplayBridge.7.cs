@@ -408,6 +408,7 @@ namespace Lanmera.Voice
                     var entropyConfig = _bootstrap?.NetworkEntropyRequested;
                     if (entropyConfig != null) _remoteSessionClient.EnableEntropy(entropyConfig);
                     _sessionClient = _remoteSessionClient;
+                    EnsureClientTelemetry();
                 }
                 _remoteSessionClient.Attach(messages);
                 // SwingMessage is registered in both roles: the server receives swings, and
@@ -585,6 +586,7 @@ namespace Lanmera.Voice
             if (_telemetryMatchStarted)
                 _telemetry?.EndMatch("server_shutdown", ServerTick);
             _telemetryClient?.Dispose();
+            ClientTelemetryRegistry.Unregister(_telemetryClient);
             // A duplicate destroyed in Awake also runs OnDestroy; this guard keeps it from
             // clearing the live bridge's routers. Routers are cleared only while they still point
             // at this bridge.

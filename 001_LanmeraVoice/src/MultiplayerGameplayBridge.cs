@@ -174,6 +174,7 @@ namespace Lanmera.Voice
         /// </summary>
         private void TickClient()
         {
+            _telemetryClient?.Tick();
             _remoteSessionClient?.Tick();
             TickBriefingDelivery();
             // Unscaled time keeps frame metrics and the render clock running when Time.timeScale

@@ -12,10 +12,12 @@ namespace Lanmera.Telemetry
         private static PlaytestTelemetryClient _client;
         private static TelemetryEventContext _ambient;
         public static event Action FinalFlush;
+        public static readonly TelemetryBridge AiTraceSink = new TelemetryBridge();
 
         public static void Register(PlaytestTelemetryClient client)
         {
             _client = client;
+            AiTraceSink.Client = client;
             // A client registered after a match began still receives the ambient match context.
             if (_ambient != null) client?.SetMatchContext(_ambient);
         }
@@ -24,7 +26,7 @@ namespace Lanmera.Telemetry
         {
             // Only the currently registered client can clear itself, so a stale client
             // unregistering late leaves a newer registration in place.
-            if (ReferenceEquals(_client, client)) _client = null;
+            if (ReferenceEquals(_client, client)) _client = AiTraceSink.Client = null;
         }
 
         public static void Record(string eventType, JObject payload,
