@@ -1,11 +1,164 @@
 using System;
 using System.Collections.Generic;
+using IxdaNo;
+using Lanmera.Networking;
+using Lanmera.Telemetry;
+using UnityEngine;
+using VoiceEngine;
 using VoiceEngine.Commands;
+using VoiceEngine.DevLoop;
 using VoiceEngine.Parsing;
 using VoiceEngine.Speech;
 
 namespace Lanmera.Voice
 {
+    /// <summary>
+    /// Uncle Lanmera's voice composition, on every client process and never on a dedicated
+    /// server: the chief's orders from the talk key or the command file go through the parser to
+    /// the match, and the tribe answers aloud. The session's AI choice names the transcriber and
+    /// the parser, dialogue and speech models; a choice published later is applied in place.
+    /// </summary>
+    public sealed class LanmeraVoicePipeline : MonoBehaviour, ICommandDispatcher, IWorldContextSource, ICapabilityFilter
+    {
+        /// <summary>FirstNightScript's first beat ends once its briefing has been heard.</summary>
+        const string BriefingBeat = "01-wake-at-camp";
+        const string FlashEverywhere = "elevenlabs/eleven_flash_v2_5-everywhere";
+
+        static IAiTraceSink Sink => ClientTelemetryRegistry.AiTraceSink;
+
+        VoiceCommandEngine _engine;
+        ICommandParser _parser;
+        SwappableTranscriber _stt;
+        TribeRoster _roster;
+        SpeechRuntimeConfig _speech;
+        ISpeakerProfileResolver _voiceCatalog;
+
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void Install()
+        {
+            // The bootstrap installed first settles whether this process is the dedicated server.
+            MultiplayerBootstrap.EnsureInstalled();
+            if (MultiplayerBootstrap.IsServerProcess) return;
+            var host = new GameObject("Lanmera Voice");
+            DontDestroyOnLoad(host);
+            host.AddComponent<LanmeraVoicePipeline>();
+        }
+
+        void Awake()
+        {
+            DevelopmentFiles.Current.StartConsoleMirror();
+            bool pending = AiModelConfigState.TryTakePending(out var config);
+            var stack = Resolve(config, pending);
+            var vocabulary = new LanmeraVocabulary();
+            ICommandParser gemini = new GeminiCommandParser(vocabulary, traceSink: Sink);
+            ICommandParser anthropic = new AnthropicCommandParser(vocabulary);
+            // The choice names the parser; the other provider's parser is its fallback.
+            bool claude = stack.Parser.StartsWith("anthropic/", StringComparison.Ordinal);
+            _parser = claude ? anthropic : gemini;
+            _parser.Model = ModelOf(stack.Parser);
+            _stt = new SwappableTranscriber(Transcriber(stack.Stt));
+            _roster = new TribeRoster(LanmeraSpeech.Personas(Sink, ModelOf(stack.Dialogue)));
+            _speech = LanmeraSpeech.RuntimeConfig(gameObject.AddComponent<AudioSource>(), Sink);
+            _voiceCatalog = _speech.Profiles;
+            ApplySpeechModels(stack);
+            var speech = new CharacterSpeechOutput(_speech);
+            CharacterSpeech.Output = speech;
+            _engine = new VoiceCommandEngine(_stt, _parser, LanmeraVocabulary.LiveRegistry(), this, _roster, this, this, speech,
+                LanmeraStrings.Create(), new TurnHooks(), null, null,
+                new VoiceCommandEngineOptions { ConfirmationPolicy = LanmeraStrings.ConfirmationPolicy() });
+            _engine.SetFallbackParser(claude ? gemini : anthropic);
+            DevelopmentFiles.Current.AttachCommands(_engine);
+            gameObject.AddComponent<VoiceCommandInputBehaviour>().Configure(_engine);
+            MultiplayerGameplayBridge.ScenarioEventReceived += VoiceCue;
+        }
+
+        void Update()
+        {
+            // A choice published after the start (the menus, the single-player session, the join
+            // assignment) applies from the next turn on.
+            if (!AiModelConfigState.TryTakePending(out var config)) return;
+            var stack = Resolve(config, true);
+            _parser.Model = ModelOf(stack.Parser);
+            _stt.SetBackend(Transcriber(stack.Stt));
+            _roster.ReplaceVoices(LanmeraSpeech.Personas(Sink, ModelOf(stack.Dialogue)));
+            ApplySpeechModels(stack);
+        }
+
+        void OnDestroy() => MultiplayerGameplayBridge.ScenarioEventReceived -= VoiceCue;
+
+        /// <summary>A role falls back to its default when the key its choice needs is missing.</summary>
+        static AiModelStack Resolve(AiSessionConfig config, bool pending)
+        {
+            var applied = AiConfigResolver.Resolve(config, AiKeyAvailability.Probe);
+            if (pending) AiModelConfigState.MarkApplied(applied);
+            Debug.Log(DevLoopTags.Message("[voice]", "ai stack " + AiConfigLog.Summary(applied.Stack) + " selected_by=" + applied.SelectedBy));
+            return applied.Stack;
+        }
+
+        static string ModelOf(string id) => id.Substring(id.IndexOf('/') + 1);
+
+        /// <summary>
+        /// The transcriber the stt choice names. ElevenLabs and Deepgram have no transcriber here,
+        /// so Groq's Whisper stands in for them.
+        /// </summary>
+        static ISpeechTranscriber Transcriber(string id)
+        {
+            var options = new SttOptions { BiasContext = LanmeraVocabulary.SttBias };
+            if (id == "openai/gpt-realtime-whisper") return new OpenAiRealtimeTranscriber(options);
+            if (id.StartsWith("openai/", StringComparison.Ordinal)) return new OpenAiTranscriber(options, Sink, ModelOf(id));
+            return new GroqWhisperTranscriber(options, Sink);
+        }
+
+        /// <summary>Flash everywhere voices every line with the profile's own model, never the expressive one.</summary>
+        void ApplySpeechModels(AiModelStack stack) =>
+            _speech.Profiles = stack.Tts == FlashEverywhere ? new WithoutExpressiveModel(_voiceCatalog) : _voiceCatalog;
+
+        sealed class WithoutExpressiveModel : ISpeakerProfileResolver
+        {
+            readonly ISpeakerProfileResolver _catalog;
+            public WithoutExpressiveModel(ISpeakerProfileResolver catalog) { _catalog = catalog; }
+
+            public CharacterSpeechProfile Resolve(string speakerKey)
+            {
+                var p = _catalog.Resolve(speakerKey);
+                return new CharacterSpeechProfile(p.SpeakerKey, p.VoiceName, p.VoiceId, p.Speed, p.Stability, p.SimilarityBoost, p.ModelId, p.Style, p.UseSpeakerBoost);
+            }
+        }
+
+        /// <summary>A network order is deferred: its result comes back through the bridge, which voices it.</summary>
+        public DispatchResult Dispatch(ParsedCommand command) =>
+            MultiplayerGameplayBridge.TryDispatch(command, out var result) ? result : null;
+
+        public string WorldContext() => MultiplayerGameplayBridge.TryBuildLocalContext(out var context) ? context : null;
+
+        public IReadOnlyCollection<string> AvailableVerbs() => LanmeraCommands.GameVerbs;
+
+        /// <summary>
+        /// A scenario cue is voiced by its speaker: the character's own line for the moment, else
+        /// the cue's fallback line. Hearing the briefing ends the first beat, and the orders a cue
+        /// suggests stand as the recommendation that "do it" confirms.
+        /// </summary>
+        async void VoiceCue(ScenarioCuePayload cue)
+        {
+            // Beat-entered events only name the beat; only cues reach speech.
+            if (cue.Kind != ScenarioCuePayload.CueKind) return;
+            try
+            {
+                var responder = _roster.ForSpeakerId(cue.SpeakerId);
+                string line = await responder.voice.RespondAsync(cue.Moment, WorldContext());
+                _engine.SpeakAs(responder.speakerId, string.IsNullOrWhiteSpace(line) ? cue.FallbackLine : line,
+                    cue.Urgent ? Delivery.Urgent : Delivery.Normal);
+                if (cue.Beat == BriefingBeat) MultiplayerGameplayBridge.MarkBriefingDelivered();
+                var orders = await _parser.ParseAsync(cue.FallbackLine, WorldContext(), null, LanmeraVocabulary.LiveRegistry().PlanActionVerbs);
+                _engine.ProposeRecommendation(orders, cue.FallbackLine, cue.Provenance);
+            }
+            catch (Exception exception)
+            {
+                Debug.LogWarning(DevLoopTags.Message(DevLoopTags.Scenario, $"cue of {cue.Beat} not fully voiced: {exception.Message}"));
+            }
+        }
+    }
+
     /// <summary>Uncle Lanmera's command vocabulary and parser prompt.</summary>
     public sealed class LanmeraVocabulary : CommandVocabularyBase
     {

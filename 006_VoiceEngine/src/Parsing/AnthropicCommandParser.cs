@@ -165,7 +165,9 @@ namespace VoiceEngine.Parsing
         UnityWebRequest Request(JObject body)
         {
             // The caller owns the returned request and disposes it.
-            var req = new UnityWebRequest(Endpoint, "POST")
+            // ANTHROPIC_BASE_URL, when set, replaces the service's scheme and host (a local stand-in).
+            string endpoint = EnvApiKey.Resolve("ANTHROPIC_BASE_URL") is string baseUrl ? baseUrl.TrimEnd('/') + "/v1/messages" : Endpoint;
+            var req = new UnityWebRequest(endpoint, "POST")
             {
                 uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(body.ToString(Formatting.None))),
                 downloadHandler = new DownloadHandlerBuffer(),

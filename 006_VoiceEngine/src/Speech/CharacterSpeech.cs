@@ -4,8 +4,8 @@ using VoiceEngine.DevLoop;
 namespace VoiceEngine.Speech
 {
     /// <summary>
-    /// The program's one place to voice a character line. The line goes to the speech output the
-    /// program speaks through; with none set, it goes to the log and the transcript.
+    /// The program's one place to voice a character line. The line goes to the log and the
+    /// transcript, and to the speech output the program speaks through when one is set.
     /// </summary>
     public static class CharacterSpeech
     {
@@ -16,13 +16,9 @@ namespace VoiceEngine.Speech
 
         public static void SpeakAs(string speakerId, string line, string turnId, Delivery delivery = default)
         {
-            if (Output != null)
-            {
-                Output.SpeakAs(speakerId, line, turnId, delivery);
-                return;
-            }
             Debug.Log(DevLoopTags.Message(DevLoopTags.CharacterCue(speakerId), line));
             Transcript?.Add(speakerId, line);
+            Output?.SpeakAs(speakerId, line, turnId, delivery);
         }
     }
 }
