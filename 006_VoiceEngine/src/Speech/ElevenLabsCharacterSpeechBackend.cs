@@ -134,18 +134,7 @@ namespace VoiceEngine.Speech
 
             var clip = AudioClip.Create("tts-elevenlabs-" + speakerKey, samples.Length, 1, SampleRate, false);
             clip.SetData(samples, 0);
-            _source.clip = clip;
-            _source.Play();
-            playbackStarted?.Invoke();
-            try
-            {
-                await Task.Delay(TimeSpan.FromSeconds(clip.length), cancellation);
-            }
-            catch (OperationCanceledException)
-            {
-                _source.Stop();
-                throw;
-            }
+            await LocalCharacterSpeechBackend.PlayAsync(_source, clip, playbackStarted, cancellation);
         }
 
         public void Stop()
