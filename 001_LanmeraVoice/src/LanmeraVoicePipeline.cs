@@ -74,6 +74,8 @@ namespace Lanmera.Voice
 
         void Update()
         {
+            // A swap asked for while the key was held waits for that utterance to resolve.
+            _stt.TryApplyPending();
             // A choice published after the start (the menus, the single-player session, the join
             // assignment) applies from the next turn on.
             if (!AiModelConfigState.TryTakePending(out var config)) return;
@@ -105,8 +107,12 @@ namespace Lanmera.Voice
         {
             var options = new SttOptions { BiasContext = LanmeraVocabulary.SttBias };
             if (id == "openai/gpt-realtime-whisper") return new OpenAiRealtimeTranscriber(options);
-            if (id.StartsWith("openai/", StringComparison.Ordinal)) return new OpenAiTranscriber(options, Sink, ModelOf(id));
-            return new GroqWhisperTranscriber(options, Sink);
+            bool openAi = id.StartsWith("openai/", StringComparison.Ordinal);
+            var groq = new GroqWhisperTranscriber(options, Sink);
+            var gpt = new OpenAiTranscriber(options, Sink, openAi ? ModelOf(id) : null);
+            // The other provider's whole-turn transcriber is the fallback, as the other parser is the parser's.
+            if (openAi) gpt.SetFallback(groq); else groq.SetFallback(gpt);
+            return openAi ? gpt : groq;
         }
 
         /// <summary>Flash everywhere voices every line with the profile's own model, never the expressive one.</summary>

@@ -285,7 +285,7 @@ namespace Lanmera.Tests
             return output.Substring(at, output.IndexOf('\n', at) - at);
         }
 
-        static void WriteTone(string path, float amplitude)
+        internal static void WriteTone(string path, float amplitude)
         {
             const int rate = 16000;
             using var writer = new BinaryWriter(File.Create(path));

@@ -64,13 +64,13 @@ namespace Lanmera.Tests
             },
         };
 
-        static void Frames(double seconds)
+        internal static void Frames(double seconds)
         {
             var clock = Stopwatch.StartNew();
             do { StandInHost.RunFrame(); Thread.Sleep(16); } while (clock.Elapsed.TotalSeconds < seconds);
         }
 
-        static string Hold(ISpeechTranscriber stt, double seconds)
+        internal static string Hold(ISpeechTranscriber stt, double seconds)
         {
             Assert.True(stt.StartRecording(out string error), error);
             Frames(seconds);
