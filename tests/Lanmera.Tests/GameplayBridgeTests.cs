@@ -15,30 +15,12 @@ namespace Lanmera.Tests
         const string Server = "--server --join-code 1234 --allow-insecure-localhost --listen-address 127.0.0.1 -batchmode --port ";
         const string AutoJoin = "--multiplayer --auto-join --join-code 1234 --allow-insecure-localhost --port ";
 
-        /// <summary>The screen the run prints next.</summary>
-        static string Screen(PlayerRun run)
-        {
-            int before = run.Output.Split("--- end ---").Length;
-            run.Send("screen");
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (run.Output.Split("--- end ---").Length == before && clock.Elapsed.TotalSeconds < 10) Thread.Sleep(50);
-            string output = run.Output;
-            return output.Substring(output.LastIndexOf("--- screen ---", StringComparison.Ordinal));
-        }
-
         /// <summary>The position the next `where NAME` prints.</summary>
         static Vector3 Where(PlayerRun run, string name)
         {
-            string marker = name + " position (";
-            int before = run.Output.Split(marker).Length;
-            run.Send("where " + name);
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (run.Output.Split(marker).Length == before && clock.Elapsed.TotalSeconds < 10) Thread.Sleep(50);
-            string output = run.Output;
-            int start = output.LastIndexOf(marker, StringComparison.Ordinal);
-            Assert.True(start >= 0, output);
-            start += marker.Length;
-            var parts = output.Substring(start, output.IndexOf(')', start) - start).Split(", ")
+            string line = run.Where(name);
+            int start = line.IndexOf('(') + 1;
+            var parts = line.Substring(start, line.IndexOf(')') - start).Split(", ")
                 .Select(part => float.Parse(part, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             return new Vector3(parts[0], parts[1], parts[2]);
         }
@@ -59,7 +41,7 @@ namespace Lanmera.Tests
                 bo.Send(line);
             Assert.True(bo.WaitFor("[multiplayer] assigned faction 1; phase=Countdown"), bo.Output);
             Assert.True(bo.WaitFor("[multiplayer] authoritative snapshot received"), bo.Output);
-            string warmup = Screen(bo);
+            string warmup = bo.Screen();
             Assert.Contains("[label] WARMUP", warmup);
             Assert.Contains("[label] Chiefs connected: 2/2", warmup);
             Assert.Contains("[label] Blue (slot 1): Ana [Connected]", warmup);
@@ -72,7 +54,7 @@ namespace Lanmera.Tests
             {
                 Assert.True(run.WaitFor("[scenario] server beat-entered beat=01-wake-at-camp"), run.Output);
                 Assert.Contains("[multiplayer] authoritative motion stream started", run.Output);
-                string hud = Screen(run);
+                string hud = run.Screen();
                 Assert.Contains($"[box] YOUR {faction} FACTION", hud);
                 Assert.Contains("[label] Camp: 0 berries  0 wood  0 meat", hud);
                 Assert.Contains("[label] Time: day", hud);
@@ -99,7 +81,7 @@ namespace Lanmera.Tests
             // About a second of walking at 4.5 m/s, from the camp towards the island centre.
             Assert.InRange(Vector3.Distance(start, end), 4f, 5f);
             Assert.Equal(end.x, end.z, 2);
-            string hud = Screen(run);
+            string hud = run.Screen();
             Assert.Contains("[box] YOUR Blue FACTION", hud);
             Assert.Contains("[label] Camp: 0 berries  0 wood  0 meat", hud);
             Assert.Contains("[box] LOCAL AUTHORITY", hud);

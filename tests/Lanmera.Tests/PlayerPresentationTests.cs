@@ -146,24 +146,24 @@ namespace Lanmera.Tests
             using var run = new PlayerRun("--singleplayer", Editor);
             Assert.True(run.WaitFor("[cam] mode: first-person"), run.Output);
             run.Send("wait 1");
-            string start = Where(run, "Chief");
+            string start = run.Where("Chief");
             run.Send("mouse move 100 0");
-            string looked = Where(run, "Chief");
+            string looked = run.Where("Chief");
             Assert.NotEqual(start, looked);
             run.Send("key down LeftAlt");
             run.Send("mouse move 100 0");
-            Assert.Equal(looked, Where(run, "Chief"));
+            Assert.Equal(looked, run.Where("Chief"));
             run.Send("key up LeftAlt");
             run.Send("wait 0.1");
             run.Send("mouse move 100 0");
-            Assert.NotEqual(looked, Where(run, "Chief"));
-            string eye = Where(run, "Main Camera");
+            Assert.NotEqual(looked, run.Where("Chief"));
+            string eye = run.Where("Main Camera");
             run.Send("key press Tab");
             run.Send("key down W");
             run.Send("wait 0.5");
             run.Send("key up W");
             Assert.True(run.WaitFor("[cam] mode: flyover"), run.Output);
-            Assert.NotEqual(eye, Where(run, "Main Camera"));
+            Assert.NotEqual(eye, run.Where("Main Camera"));
             Assert.True(run.Quit(), run.Output);
         }
 
@@ -197,11 +197,11 @@ namespace Lanmera.Tests
             Assert.True(run.WaitFor("[chief] first-person rig built at (-62.00, 4.00, -62.00)"), run.Output);
             Assert.Contains("[visuals] installed ocean", run.Output);
             run.Send("wait 1");
-            string start = Where(run, "Chief");
+            string start = run.Where("Chief");
             run.Send("key down W");
             run.Send("wait 0.5");
             run.Send("key up W");
-            Assert.NotEqual(start, Where(run, "Chief"));
+            Assert.NotEqual(start, run.Where("Chief"));
             run.Send("mouse down left");
             run.Send("mouse up left");
             Assert.True(run.WaitFor("[combat] club swing"), run.Output);
@@ -209,7 +209,7 @@ namespace Lanmera.Tests
             // World labels turn with the view.
             run.Send("mouse move 300 0");
             run.Send("wait 0.5");
-            Assert.Equal(Where(run, "Main Camera").Split(" facing ")[1], Where(run, "Label").Split(" facing ")[1]);
+            Assert.Equal(run.Where("Main Camera").Split(" facing ")[1], run.Where("Label").Split(" facing ")[1]);
             run.Send("wait 1");
             Assert.True(run.Quit(), run.Output);
             Assert.DoesNotContain("Exception", run.Output);
@@ -269,20 +269,6 @@ namespace Lanmera.Tests
             Assert.True(ContentCaptureState.TryParseResolution(" 3840X2160 ", out var w, out var h) && w == 3840 && h == 2160);
             Assert.False(ContentCaptureState.TryParseResolution("800x600", out w, out h));
             Assert.Equal((0, 0), (w, h));
-        }
-
-        /// <summary>Prints where the named object stands and returns that line.</summary>
-        static string Where(PlayerRun run, string name)
-        {
-            string mark = name + " position ";
-            int before = run.Output.Split(mark).Length;
-            run.Send("where " + name);
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (run.Output.Split(mark).Length == before && clock.Elapsed.TotalSeconds < 30) Thread.Sleep(20);
-            string output = run.Output;
-            int at = output.LastIndexOf(mark, StringComparison.Ordinal);
-            Assert.True(at >= 0, output);
-            return output.Substring(at, output.IndexOf('\n', at) - at);
         }
 
         internal static void WriteTone(string path, float amplitude)

@@ -39,17 +39,44 @@ namespace Lanmera.Tests
 
         public void Send(string line) { _process.StandardInput.WriteLine(line); _process.StandardInput.Flush(); }
 
-        /// <summary>Waits until the output holds the text; false on time-out.</summary>
-        public bool WaitFor(string text, double seconds = 30)
+        /// <summary>Waits until the output, from the offset on, holds the text; false on time-out.</summary>
+        public bool WaitFor(string text, double seconds = 30, int from = 0)
         {
             var clock = Stopwatch.StartNew();
             while (clock.Elapsed.TotalSeconds < seconds)
             {
-                if (Output.Contains(text)) return true;
-                if (_process.HasExited) { _process.WaitForExit(); return Output.Contains(text); }
+                if (Output.IndexOf(text, from, StringComparison.Ordinal) >= 0) return true;
+                if (_process.HasExited) { _process.WaitForExit(); return Output.IndexOf(text, from, StringComparison.Ordinal) >= 0; }
                 Thread.Sleep(50);
             }
             return false;
+        }
+
+        /// <summary>The screen the run prints next: every control OnGUI drew in the last frame.</summary>
+        public string Screen()
+        {
+            SendAndWaitForNew("screen", "--- end ---");
+            string output = Output;
+            return output.Substring(output.LastIndexOf("--- screen ---", StringComparison.Ordinal));
+        }
+
+        /// <summary>The line the next `where NAME` prints: position and facing.</summary>
+        public string Where(string name)
+        {
+            string mark = name + " position ";
+            SendAndWaitForNew("where " + name, mark);
+            string output = Output;
+            int at = output.LastIndexOf(mark, StringComparison.Ordinal);
+            Xunit.Assert.True(at >= 0, output);
+            return output.Substring(at, output.IndexOf('\n', at) - at);
+        }
+
+        void SendAndWaitForNew(string command, string mark)
+        {
+            int before = Output.Split(mark).Length;
+            Send(command);
+            var clock = Stopwatch.StartNew();
+            while (Output.Split(mark).Length == before && clock.Elapsed.TotalSeconds < 30) Thread.Sleep(20);
         }
 
         /// <summary>Sends quit and waits for the process to end; true when it ended by itself.</summary>

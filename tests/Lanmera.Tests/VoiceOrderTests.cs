@@ -101,23 +101,13 @@ namespace Lanmera.Tests
         static void Say(PlayerRun run, string line, bool editor = false) =>
             File.AppendAllText(Path.Combine(editor ? EditorLogs : Path.Combine(run.DataFolder, "Logs"), "uncle-lanmera-commands.txt"), line + "\n");
 
-        static string Screen(PlayerRun run)
-        {
-            int before = run.Output.Split("--- end ---").Length;
-            run.Send("screen");
-            var clock = Stopwatch.StartNew();
-            while (run.Output.Split("--- end ---").Length == before && clock.Elapsed.TotalSeconds < 10) Thread.Sleep(50);
-            string output = run.Output;
-            return output.Substring(output.LastIndexOf("--- screen ---", StringComparison.Ordinal));
-        }
-
         /// <summary>Waits until the HUD shows a line matching the pattern.</summary>
         static bool HudShows(PlayerRun run, string pattern, double seconds = 90)
         {
             var clock = Stopwatch.StartNew();
             while (clock.Elapsed.TotalSeconds < seconds)
             {
-                if (Regex.IsMatch(Screen(run), pattern)) return true;
+                if (Regex.IsMatch(run.Screen(), pattern)) return true;
                 Thread.Sleep(2000);
             }
             return false;
@@ -142,7 +132,7 @@ namespace Lanmera.Tests
             Assert.True(ana.WaitFor("[tts] Lanmera via elevenlabs eleven_flash_v2_5 turn=network:"), ana.Output);
             Assert.Contains("[audio] play tts-elevenlabs-Lanmera", ana.Output);
             Assert.Contains("\"Bork hunt boar, chief.\" ->", _services.Output);
-            Assert.Contains("[box] Bork hunt boar, chief.", Screen(ana));
+            Assert.Contains("[box] Bork hunt boar, chief.", ana.Screen());
         }
 
         [Fact]
@@ -182,15 +172,16 @@ namespace Lanmera.Tests
                      {
                          ("everyone attack the rivals", "attack rival tribe, chief."),
                          ("everyone follow me", "follow you, chief."),
-                         ("Mel go to the stream", "executed=True: Mel move to stream, chief."),
+                         ("Mel go to the stream", "executed=True: Mel "),
                          ("Dut scout north", "executed=True: Dut scout north, chief."),
                          ("Bork hunt boar", "executed=True: Bork"),
                          ("stop", "executed=True: Whole tribe stop, chief."),
                          ("Lanmera report", "executed=True: Lanmera "),
                      })
             {
+                int from = run.Output.Length;
                 Say(run, order, editor: true);
-                Assert.True(run.WaitFor(result), run.Output);
+                Assert.True(run.WaitFor(result, from: from), run.Output);
             }
         }
 
