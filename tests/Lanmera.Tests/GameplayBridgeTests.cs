@@ -48,12 +48,12 @@ namespace Lanmera.Tests
             Assert.Contains("[label] Red (slot 2): Bo [Connected]", warmup);
 
             Assert.True(server.WaitFor("[multiplayer] countdown completed; match is active."), server.Output);
-            Assert.Contains("replication baseline acknowledged; client=1; faction=0", server.Output);
-            Assert.Contains("replication baseline acknowledged; client=2; faction=1", server.Output);
+            Assert.True(server.WaitFor("replication baseline acknowledged; client=1; faction=0"), server.Output);
+            Assert.True(server.WaitFor("replication baseline acknowledged; client=2; faction=1"), server.Output);
             foreach (var (run, faction) in new[] { (ana, "Blue"), (bo, "Red") })
             {
                 Assert.True(run.WaitFor("[scenario] server beat-entered beat=01-wake-at-camp"), run.Output);
-                Assert.Contains("[multiplayer] authoritative motion stream started", run.Output);
+                Assert.True(run.WaitFor("[multiplayer] authoritative motion stream started"), run.Output);
                 string hud = run.Screen();
                 Assert.Contains($"[box] YOUR {faction} FACTION", hud);
                 Assert.Contains("[label] Camp: 0 berries  0 wood  0 meat", hud);
@@ -163,9 +163,9 @@ namespace Lanmera.Tests
             using var ana = new PlayerRun(AutoJoin + port + " --player-name Ana --session-kind solo",
                 new Dictionary<string, string> { ["LANMERA_NET_ENTROPY"] = "rtt_ms=120;jitter_ms=20;loss_pct=5" });
             Assert.True(ana.WaitFor("[entropy] network entropy armed; one_way_ms=60; jitter_ms=20; loss_pct=5; seed=42"), ana.Output);
-            // The match is built for the first join.
+            // The match is built for the first join; its horde spawns before the arena ring is applied.
             Assert.True(server.WaitFor("[horde] wave=1 spawned=40"), server.Output);
-            Assert.Contains("[multiplayer] smoke combat arena active; chief spawns ring the boar ground.", server.Output);
+            Assert.True(server.WaitFor("[multiplayer] smoke combat arena active; chief spawns ring the boar ground."), server.Output);
             Assert.True(ana.WaitFor("[scenario] server beat-entered"), ana.Output);
             Assert.True(server.WaitFor("[horde] wave=1 bugs=40 tickms_p95=", 20), server.Output);
         }

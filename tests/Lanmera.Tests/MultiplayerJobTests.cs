@@ -28,7 +28,7 @@ namespace Lanmera.Tests
 
             using var stranger = Client(port, "9999");
             Assert.True(stranger.WaitFor("client disconnected; reason=Invite code was not accepted."), stranger.Output);
-            Assert.Contains("rejection=InvalidInvite", server.Output);
+            Assert.True(server.WaitFor("rejection=InvalidInvite"), server.Output);
         }
 
         [Fact]

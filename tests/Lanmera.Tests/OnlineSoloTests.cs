@@ -125,7 +125,7 @@ namespace Lanmera.Tests
             Assert.True(player.WaitFor("[session] single-player online solo"), player.Output);
             // The first renewal comes at the 15-second floor, after the 5-second ticket lapsed.
             Assert.True(player.WaitFor("[multiplayer] solo ticket lapsed at the allocator; stopping renewals.", 30), player.Output);
-            Assert.Contains("answered 404 {\"error\":\"ticket_not_found\"}", allocator.Output);
+            Assert.True(allocator.WaitFor("answered 404 {\"error\":\"ticket_not_found\"}"), allocator.Output);
         }
 
         [Fact]

@@ -93,8 +93,8 @@ namespace Lanmera.Tests
             run.Send("wait 0.1");
             run.Send("screen");
             Assert.True(run.WaitFor("[toggle on] Groq Whisper large-v3-turbo *"), run.Output);
-            Assert.Contains("[toggle off] ElevenLabs Scribe v2 (keyterms) (default)", run.Output);
-            Assert.Contains("[toggle off disabled] Deepgram Nova-2 / not in this build", run.Output);
+            Assert.True(run.WaitFor("[toggle off] ElevenLabs Scribe v2 (keyterms) (default)"), run.Output);
+            Assert.True(run.WaitFor("[toggle off disabled] Deepgram Nova-2 / not in this build"), run.Output);
             Assert.True(run.Quit(), run.Output);
         }
 

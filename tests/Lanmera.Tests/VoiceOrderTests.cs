@@ -54,6 +54,14 @@ namespace Lanmera.Tests
         /// <summary>What the stand-ins logged: the requests they answered.</summary>
         public string Output { get { lock (_output) return _output.ToString(); } }
 
+        /// <summary>Waits until the stand-ins have logged text.</summary>
+        public bool WaitFor(string text, double seconds = 30)
+        {
+            var clock = Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < seconds && !Output.Contains(text)) Thread.Sleep(50);
+            return Output.Contains(text);
+        }
+
         /// <summary>The game's settings: the service URLs pointed at the stand-ins, with or without API keys.</summary>
         public Dictionary<string, string> Settings(bool keys = true)
         {
@@ -130,8 +138,8 @@ namespace Lanmera.Tests
             Assert.True(ana.WaitFor("[dispatch] hunt({\"who\":[\"Bork\"],\"prey\":\"boar\"}) executed=False; deferred"), ana.Output);
             Assert.True(ana.WaitFor("authorization=Accepted executed=True: Bork hunt boar, chief."), ana.Output);
             Assert.True(ana.WaitFor("[tts] Lanmera via elevenlabs eleven_flash_v2_5 turn=network:"), ana.Output);
-            Assert.Contains("[audio] play tts-elevenlabs-Lanmera", ana.Output);
-            Assert.Contains("\"Bork hunt boar, chief.\" ->", _services.Output);
+            Assert.True(ana.WaitFor("[audio] play tts-elevenlabs-Lanmera"), ana.Output);
+            Assert.True(_services.WaitFor("\"Bork hunt boar, chief.\" ->"), _services.Output);
             Assert.Contains("[box] Bork hunt boar, chief.", ana.Screen());
         }
 
@@ -193,8 +201,8 @@ namespace Lanmera.Tests
             Assert.True(ana.WaitFor("cmds=converse"), ana.Output);
             string turn = Regex.Match(ana.Output, @"\[turn (T\d+)\][^\n]*cmds=converse").Groups[1].Value;
             Assert.True(ana.WaitFor($"turn={turn}: \"Lanmera see "), ana.Output);
-            Assert.Contains("[Lanmera cue] Lanmera see ", ana.Output);
-            Assert.Contains("parse \"Lanmera, what do you see?\" -> converse(", _services.Output);
+            Assert.True(ana.WaitFor("[Lanmera cue] Lanmera see "), ana.Output);
+            Assert.True(_services.WaitFor("parse \"Lanmera, what do you see?\" -> converse("), _services.Output);
         }
 
         [Fact]
