@@ -146,17 +146,19 @@ namespace Lanmera.Tests
             using var run = new PlayerRun("--singleplayer", Editor);
             Assert.True(run.WaitFor("[cam] mode: first-person"), run.Output);
             run.Send("wait 1");
-            string start = run.Where("Chief");
+            // The chief may still be settling onto the ground: only his facing is compared.
+            string Facing() => run.Where("Chief").Split(" facing ")[1];
+            string start = Facing();
             run.Send("mouse move 100 0");
-            string looked = run.Where("Chief");
+            string looked = Facing();
             Assert.NotEqual(start, looked);
             run.Send("key down LeftAlt");
             run.Send("mouse move 100 0");
-            Assert.Equal(looked, run.Where("Chief"));
+            Assert.Equal(looked, Facing());
             run.Send("key up LeftAlt");
             run.Send("wait 0.1");
             run.Send("mouse move 100 0");
-            Assert.NotEqual(looked, run.Where("Chief"));
+            Assert.NotEqual(looked, Facing());
             string eye = run.Where("Main Camera");
             run.Send("key press Tab");
             run.Send("key down W");
