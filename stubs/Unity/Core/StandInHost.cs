@@ -33,8 +33,10 @@ namespace UnityEngine
             s_MainThreadId = Environment.CurrentManagedThreadId;
             StartTimestamp = Stopwatch.GetTimestamp();
             // As in the engine, an await on the main thread resumes there, at the next frame start.
-            System.Threading.SynchronizationContext.SetSynchronizationContext(new MainThreadContext());
+            System.Threading.SynchronizationContext.SetSynchronizationContext(s_Context);
         }
+
+        static readonly MainThreadContext s_Context = new MainThreadContext();
 
         sealed class MainThreadContext : System.Threading.SynchronizationContext
         {
@@ -70,6 +72,15 @@ namespace UnityEngine
         }
 
         public static void RunFrame()
+        {
+            // Awaits begun in a frame resume on the frames, also when the caller's thread has a context of its own.
+            var previous = System.Threading.SynchronizationContext.Current;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(s_Context);
+            try { RunFrameOnMainThread(); }
+            finally { System.Threading.SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        static void RunFrameOnMainThread()
         {
             s_MainThreadId = Environment.CurrentManagedThreadId;
             Time.BeginFrame();
