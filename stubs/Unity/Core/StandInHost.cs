@@ -73,11 +73,15 @@ namespace UnityEngine
 
         public static void RunFrame()
         {
-            // Awaits begun in a frame resume on the frames, also when the caller's thread has a context of its own.
-            var previous = System.Threading.SynchronizationContext.Current;
-            System.Threading.SynchronizationContext.SetSynchronizationContext(s_Context);
-            try { RunFrameOnMainThread(); }
-            finally { System.Threading.SynchronizationContext.SetSynchronizationContext(previous); }
+            // One frame at a time, as on the engine's one main thread. Awaits begun in a frame resume on the frames,
+            // also when the caller's thread has a context of its own.
+            lock (s_Context)
+            {
+                var previous = System.Threading.SynchronizationContext.Current;
+                System.Threading.SynchronizationContext.SetSynchronizationContext(s_Context);
+                try { RunFrameOnMainThread(); }
+                finally { System.Threading.SynchronizationContext.SetSynchronizationContext(previous); }
+            }
         }
 
         static void RunFrameOnMainThread()
