@@ -40,12 +40,7 @@ namespace Lanmera.Tests
 
             public string Output { get { lock (_output) return _output.ToString(); } }
 
-            public bool WaitFor(string text, double seconds = 30)
-            {
-                var clock = Stopwatch.StartNew();
-                while (clock.Elapsed.TotalSeconds < seconds && !Output.Contains(text)) Thread.Sleep(50);
-                return Output.Contains(text);
-            }
+            public bool WaitFor(string text, double seconds = 30) => PlayerRun.WaitFor(() => Output, text, seconds);
 
             public void Dispose()
             {

@@ -39,6 +39,14 @@ namespace Lanmera.Tests
 
         public void Send(string line) { _process.StandardInput.WriteLine(line); _process.StandardInput.Flush(); }
 
+        /// <summary>Waits until a stand-in service's output holds the text; false on time-out.</summary>
+        internal static bool WaitFor(Func<string> output, string text, double seconds)
+        {
+            var clock = Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < seconds && !output().Contains(text)) Thread.Sleep(50);
+            return output().Contains(text);
+        }
+
         /// <summary>Waits until the output, from the offset on, holds the text; false on time-out.</summary>
         public bool WaitFor(string text, double seconds = 30, int from = 0)
         {

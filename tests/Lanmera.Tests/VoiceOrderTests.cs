@@ -55,12 +55,7 @@ namespace Lanmera.Tests
         public string Output { get { lock (_output) return _output.ToString(); } }
 
         /// <summary>Waits until the stand-ins have logged text.</summary>
-        public bool WaitFor(string text, double seconds = 30)
-        {
-            var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < seconds && !Output.Contains(text)) Thread.Sleep(50);
-            return Output.Contains(text);
-        }
+        public bool WaitFor(string text, double seconds = 30) => PlayerRun.WaitFor(() => Output, text, seconds);
 
         /// <summary>The game's settings: the service URLs pointed at the stand-ins, with or without API keys.</summary>
         public Dictionary<string, string> Settings(bool keys = true)
