@@ -99,20 +99,20 @@ namespace Lanmera.Voice
 
         static string ModelOf(string id) => id.Substring(id.IndexOf('/') + 1);
 
-        /// <summary>
-        /// The transcriber the stt choice names. ElevenLabs and Deepgram have no transcriber here,
-        /// so Groq's Whisper stands in for them.
-        /// </summary>
+        /// <summary>The transcriber the stt choice names.</summary>
         static ISpeechTranscriber Transcriber(string id)
         {
             var options = new SttOptions { BiasContext = LanmeraVocabulary.SttBias };
             if (id == "openai/gpt-realtime-whisper") return new OpenAiRealtimeTranscriber(options);
             bool openAi = id.StartsWith("openai/", StringComparison.Ordinal);
-            var groq = new GroqWhisperTranscriber(options, Sink);
-            var gpt = new OpenAiTranscriber(options, Sink, openAi ? ModelOf(id) : null);
-            // The other provider's whole-turn transcriber is the fallback, as the other parser is the parser's.
-            if (openAi) gpt.SetFallback(groq); else groq.SetFallback(gpt);
-            return openAi ? gpt : groq;
+            WholeTurnMicTranscriber chosen = openAi ? new OpenAiTranscriber(options, Sink, ModelOf(id))
+                : id.StartsWith("elevenlabs/", StringComparison.Ordinal) ? new ElevenLabsScribeTranscriber(options, Sink, ModelOf(id))
+                : id.StartsWith("deepgram/", StringComparison.Ordinal) ? new DeepgramTranscriber(options, Sink)
+                : new GroqWhisperTranscriber(options, Sink);
+            // The other provider's whole-turn transcriber is the fallback, as the other parser is the parser's: Groq's
+            // for OpenAI, OpenAI's for the rest.
+            chosen.SetFallback(openAi ? new GroqWhisperTranscriber(options, Sink) : new OpenAiTranscriber(options, Sink));
+            return chosen;
         }
 
         /// <summary>Flash everywhere voices every line with the profile's own model, never the expressive one.</summary>

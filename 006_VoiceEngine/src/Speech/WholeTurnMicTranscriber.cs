@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.Networking;
+using VoiceEngine.Http;
 
 namespace VoiceEngine.Speech
 {
@@ -194,6 +197,66 @@ namespace VoiceEngine.Speech
             _level.Push(MicLevelMeter.Rms(_levelWindow, 0, LevelWindowSamples), elapsed);
             _lastLevelPosition = position;
             _lastLevelTime = now;
+        }
+
+        /// <summary>
+        /// Sends one transcription request and reads its transcript from the answer, tracing the request once to the
+        /// sink as SpeechTranscription (redacted against the key). A thrown send is traced and rethrown for the fallback;
+        /// an HTTP failure or a malformed answer is logged and answered null.
+        /// </summary>
+        protected async Task<string> SendTranscription(UnityWebRequest request, string service, string model, string apiKey,
+            IAiTraceSink traceSink, string requestMetadata, Func<JObject, string> readTranscript)
+        {
+            string operationId = Guid.NewGuid().ToString("N");
+            DateTime startedAtUtc = DateTime.UtcNow;
+            var timer = System.Diagnostics.Stopwatch.StartNew();
+            string responseBody = null;
+            string error = null;
+            bool success = false;
+            void Trace() => AiTrace.SafeRecord(traceSink, new AiTraceRecord(operationId, AiOperationKind.SpeechTranscription, service.ToLowerInvariant(), model,
+                startedAtUtc, timer.Elapsed.TotalMilliseconds, success, request.responseCode > 0 ? request.responseCode : (long?)null,
+                AiTrace.Redact(requestMetadata, apiKey), AiTrace.Redact(responseBody, apiKey), AiTrace.Redact(error, apiKey)));
+            try
+            {
+                await request.SendWebRequest();
+            }
+            catch (Exception exception)
+            {
+                error = AiTrace.Redact(exception.Message, apiKey);
+                Trace();
+                throw;
+            }
+            finally
+            {
+                timer.Stop();
+                LastTranscriptionMs = timer.Elapsed.TotalMilliseconds;
+            }
+
+            responseBody = request.downloadHandler.text;
+            if (request.result != UnityWebRequest.Result.Success)
+            {
+                error = $"HTTP {request.responseCode}";
+                Debug.LogWarning(DevLoop.DevLoopTags.Message(Options.LogTag, $"{service} transcription failed ({request.responseCode}): " + AiTrace.Redact(responseBody, apiKey)));
+                Trace();
+                return null;
+            }
+            try
+            {
+                string transcript = readTranscript(JObject.Parse(responseBody))?.Trim();
+                success = !string.IsNullOrWhiteSpace(transcript);
+                if (!success) error = "response held no transcript";
+                return transcript;
+            }
+            catch (Exception exception)
+            {
+                error = exception.Message;
+                Debug.LogWarning(DevLoop.DevLoopTags.Message(Options.LogTag, $"{service} transcription response was malformed: " + exception.Message));
+                return null;
+            }
+            finally
+            {
+                Trace();
+            }
         }
 
         /// <summary>Encode interleaved float samples as a canonical 16-bit PCM WAV.</summary>
