@@ -1,29 +1,20 @@
 // Stand-in for the speech-to-text services the game calls (the real ones cannot be reached here), plain HTTP and
 // WebSocket on 127.0.0.1: POST /openai/v1/audio/transcriptions (Groq's Whisper) and POST /v1/audio/transcriptions
-// (OpenAI), multipart WAV in and {"text"} out; and GET /v1/realtime?intent=transcription, the OpenAI realtime
+// (OpenAI), multipart WAV in and {"text"} out; POST /v1/listen?model=&language=&keywords= (Deepgram's pre-recorded
+// transcription; header Authorization: Token KEY), the audio as the body and {metadata, results {channels
+// [{alternatives [{transcript, confidence}]}]}} out; and GET /v1/realtime?intent=transcription, the OpenAI realtime
 // transcription events (session.update, input_audio_buffer.append/commit/clear in; session.updated,
 // input_audio_buffer.committed, conversation.item.input_audio_transcription.delta/completed/failed and error out). Each
-// request needs a non-blank bearer key. The audio goes through sox to 16 kHz mono 16-bit and then to Debian's
-// pocketsphinx_continuous with a JSGF grammar accepting any sequence of the request's prompt (and keywords[]) words that
-// the pocketsphinx dictionary holds; the text is what it recognised, empty when nothing. Settings (environment):
-// LANMERA_STT_PORT (8095), LANMERA_STT_POCKETSPHINX (/usr/bin/pocketsphinx_continuous), LANMERA_STT_SOX (/usr/bin/sox),
-// LANMERA_STT_HMM (/usr/share/pocketsphinx/model/en-us/en-us), LANMERA_STT_DICT
-// (/usr/share/pocketsphinx/model/en-us/cmudict-en-us.dict).
-using System.Diagnostics;
+// request needs a non-blank key. The audio goes to the recogniser (Recogniser.cs) over the request's prompt, keywords[]
+// or keywords words; the text is what it recognised, empty when nothing. Settings (environment): LANMERA_STT_PORT
+// (8095) and the recogniser's.
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 
 string Setting(string name, string fallback) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } v ? v : fallback;
 string port = Setting("LANMERA_STT_PORT", "8095");
-string pocketsphinx = Setting("LANMERA_STT_POCKETSPHINX", "/usr/bin/pocketsphinx_continuous");
-string sox = Setting("LANMERA_STT_SOX", "/usr/bin/sox");
-string hmm = Setting("LANMERA_STT_HMM", "/usr/share/pocketsphinx/model/en-us/en-us");
-string dictPath = Setting("LANMERA_STT_DICT", "/usr/share/pocketsphinx/model/en-us/cmudict-en-us.dict");
-// The dictionary's headwords, without the "(2)" marks of alternate pronunciations.
-var dictionary = File.ReadLines(dictPath).Select(line => line.Split(' ', 2)[0].Split('(')[0]).ToHashSet();
 
 var builder = WebApplication.CreateSlimBuilder(args);
 builder.Logging.ClearProviders();
@@ -33,6 +24,25 @@ app.UseWebSockets();
 
 app.MapPost("/openai/v1/audio/transcriptions", (HttpRequest request) => Transcribe(request, "groq"));
 app.MapPost("/v1/audio/transcriptions", (HttpRequest request) => Transcribe(request, "openai"));
+app.MapPost("/v1/listen", async (HttpRequest request) =>
+{
+    if (!(request.Headers.Authorization.ToString() is { } header && header.StartsWith("Token ") && header[6..].Trim().Length > 0))
+        return Reply(401, "missing Token key");
+    if (string.IsNullOrWhiteSpace(request.Query["model"])) return Reply(400, "model is required");
+    using var audio = new MemoryStream();
+    await request.Body.CopyToAsync(audio);
+    if (audio.Length == 0) return Reply(400, "the body held no audio");
+    // A keyword may carry its boost after a colon.
+    string vocabulary = string.Join(" ", request.Query["keywords"].Select(keyword => keyword.Split(':')[0]));
+    Console.WriteLine($"[stt] deepgram {request.Query["model"]}: {audio.Length} bytes of {request.ContentType}, language {request.Query["language"]}, keywords \"{vocabulary}\"");
+    string text = await Recogniser.Recognise(audio.ToArray(), null, vocabulary);
+    if (text == null) return Reply(400, "could not read the audio");
+    return Results.Json(new
+    {
+        metadata = new { request_id = Guid.NewGuid().ToString(), models = new[] { (string)request.Query["model"] }, channels = 1 },
+        results = new { channels = new[] { new { alternatives = new[] { new { transcript = text, confidence = text.Length > 0 ? 1.0 : 0.0 } } } } },
+    });
+});
 app.Map("/v1/realtime", async (HttpContext context) =>
 {
     if (!HasKey(context.Request)) { await Reply(401, "missing bearer key").ExecuteAsync(context); return; }
@@ -45,7 +55,7 @@ app.Map("/v1/realtime", async (HttpContext context) =>
     await Realtime(socket);
 });
 
-Console.WriteLine($"[stt] listening on http://127.0.0.1:{port} (dictionary {dictionary.Count} words)");
+Console.WriteLine($"[stt] listening on http://127.0.0.1:{port} (dictionary {Recogniser.Dictionary.Count} words)");
 app.Run();
 
 async Task<IResult> Transcribe(HttpRequest request, string service)
@@ -61,7 +71,7 @@ async Task<IResult> Transcribe(HttpRequest request, string service)
     await file.CopyToAsync(audio);
     string vocabulary = form["prompt"] + " " + string.Join(" ", form["keywords[]"].ToArray());
     Console.WriteLine($"[stt] {service} {form["model"]}: {audio.Length} bytes of {file.FileName}, language {form["language"]}{form["languages[]"]}");
-    string text = await Recognise(audio.ToArray(), null, vocabulary);
+    string text = await Recogniser.Recognise(audio.ToArray(), null, vocabulary);
     if (text == null) return Reply(400, "could not read the audio file");
     return Results.Json(new { text });
 }
@@ -103,7 +113,7 @@ async Task Realtime(WebSocket socket)
                 pcm.SetLength(0);
                 Console.WriteLine($"[stt] realtime commit {itemId}: {audio.Length} bytes at {rate} Hz");
                 await Send(socket, new JsonObject { ["type"] = "input_audio_buffer.committed", ["item_id"] = itemId });
-                string text = await Recognise(audio, rate, prompt);
+                string text = await Recogniser.Recognise(audio, rate, prompt);
                 if (text == null)
                 {
                     await Send(socket, new JsonObject
@@ -123,54 +133,6 @@ async Task Realtime(WebSocket socket)
         }
     }
     Console.WriteLine("[stt] realtime session closed");
-}
-
-// WAV bytes when rawRate is null, else little-endian 16-bit mono PCM at rawRate. Null when sox cannot read the audio.
-async Task<string> Recognise(byte[] audio, int? rawRate, string vocabulary)
-{
-    // First spelling seen in the request for each dictionary word, so names come back as the game spells them.
-    var words = new Dictionary<string, string>();
-    foreach (Match match in Regex.Matches(vocabulary ?? "", @"[A-Za-z]+(?:'[A-Za-z]+)*"))
-        if (dictionary.Contains(match.Value.ToLowerInvariant())) words.TryAdd(match.Value.ToLowerInvariant(), match.Value);
-    var folder = Directory.CreateTempSubdirectory("lanmera-stt-");
-    try
-    {
-        string source = Path.Combine(folder.FullName, rawRate == null ? "in.wav" : "in.raw");
-        string wav = Path.Combine(folder.FullName, "16k.wav");
-        await File.WriteAllBytesAsync(source, audio);
-        var soxArgs = rawRate is int rate ? new List<string> { "-D", "-t", "raw", "-r", rate.ToString(), "-e", "signed-integer", "-b", "16", "-c", "1", "-L" } : new List<string> { "-D" };
-        soxArgs.AddRange([source, "-r", "16000", "-c", "1", "-b", "16", "-e", "signed-integer", wav]);
-        var (soxExit, _, soxError) = await Run(sox, soxArgs);
-        if (soxExit != 0)
-        {
-            Console.WriteLine($"[stt] sox failed: {soxError.Trim()}");
-            return null;
-        }
-        if (words.Count == 0)
-        {
-            Console.WriteLine("[stt] the prompt held no dictionary words: recognised \"\"");
-            return "";
-        }
-        string grammar = Path.Combine(folder.FullName, "prompt.gram");
-        await File.WriteAllTextAsync(grammar, $"#JSGF V1.0;\ngrammar prompt;\npublic <utterance> = ( {string.Join(" | ", words.Keys)} )+ ;\n");
-        var (exit, output, error) = await Run(pocketsphinx, ["-infile", wav, "-hmm", hmm, "-dict", dictPath, "-jsgf", grammar, "-logfn", "/dev/null"]);
-        if (exit != 0) throw new InvalidOperationException($"pocketsphinx exited {exit}: {error.Trim()}");
-        string text = string.Join(" ", output.Split((char[])[' ', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(w => words.GetValueOrDefault(w, w)));
-        Console.WriteLine($"[stt] grammar of {words.Count} words: recognised \"{text}\"");
-        return text;
-    }
-    finally { folder.Delete(true); }
-}
-
-static async Task<(int Exit, string Output, string Error)> Run(string program, List<string> arguments)
-{
-    var start = new ProcessStartInfo(program) { RedirectStandardOutput = true, RedirectStandardError = true };
-    arguments.ForEach(start.ArgumentList.Add);
-    using var process = Process.Start(start);
-    var output = process.StandardOutput.ReadToEndAsync();
-    var error = process.StandardError.ReadToEndAsync();
-    await process.WaitForExitAsync();
-    return (process.ExitCode, await output, await error);
 }
 
 static bool HasKey(HttpRequest request) =>

@@ -1,11 +1,16 @@
-// Stand-in for the ElevenLabs text-to-speech API (the real one cannot be had here): plain HTTP on 127.0.0.1.
+// Stand-in for the ElevenLabs text-to-speech and speech-to-text APIs (the real ones cannot be had here): plain HTTP on 127.0.0.1.
 //   POST /v1/text-to-speech/{voice_id}?output_format=pcm_16000|pcm_22050|pcm_24000 (header xi-api-key; JSON body {text,
 //        model_id, voice_settings}) -> 200 audio/pcm: raw 16-bit little-endian mono PCM at that rate, the text spoken by
 //        Debian's espeak-ng (bracketed audio tags such as [sighs] are left out; voice_settings.speed scales its words a
 //        minute) and resampled by sox when the rate is not the 22050 Hz espeak-ng makes. 401 without the key header;
 //        400 for a body that is not JSON, no text, or another output_format (no mp3 is made); 500 when espeak-ng or sox
 //        fails. The voice and model ids are logged, not used: every voice is espeak-ng's default.
-// Settings (environment): LANMERA_TTS_PORT (8093). Needs the Debian packages espeak-ng and sox.
+//   POST /v1/speech-to-text (header xi-api-key; multipart file, model_id, language_code, keyterms) -> 200 {language_code,
+//        text}: ElevenLabs' speech-to-text on the same host, the audio recognised by the speech-to-text stand-in's
+//        recogniser (stubs/SpeechToText/Recogniser.cs) over the key terms' words. 401 without the key header; 400 without
+//        the file or model_id, or for audio sox cannot read.
+// Settings (environment): LANMERA_TTS_PORT (8093) and the recogniser's. Needs the Debian packages espeak-ng, sox and
+// pocketsphinx.
 using System.Diagnostics;
 using System.Net;
 using System.Text;
@@ -44,6 +49,23 @@ app.MapPost("/v1/text-to-speech/{voiceId}", async (HttpRequest request, string v
         return Results.Bytes(pcm, "audio/pcm");
     }
     catch (Exception e) { return Fail(500, e.Message); }
+});
+
+app.MapPost("/v1/speech-to-text", async (HttpRequest request) =>
+{
+    if (string.IsNullOrEmpty(request.Headers["xi-api-key"])) return Fail(401, "xi-api-key header is required");
+    if (!request.HasFormContentType) return Fail(400, "expected multipart/form-data");
+    var form = await request.ReadFormAsync();
+    var file = form.Files["file"];
+    if (file == null || file.Length == 0) return Fail(400, "file is required");
+    if (string.IsNullOrWhiteSpace(form["model_id"])) return Fail(400, "model_id is required");
+    using var audio = new MemoryStream();
+    await file.CopyToAsync(audio);
+    string keyterms = string.Join(" ", form["keyterms"].ToArray());
+    Console.WriteLine($"[tts] speech-to-text {form["model_id"]}: {audio.Length} bytes of {file.FileName}, language {form["language_code"]}, keyterms \"{keyterms}\"");
+    string text = await Recogniser.Recognise(audio.ToArray(), null, keyterms);
+    if (text == null) return Fail(400, "could not read the audio file");
+    return Results.Json(new { language_code = (string)form["language_code"] ?? "en", text });
 });
 
 Console.WriteLine($"[tts] listening on http://127.0.0.1:{port}/v1/text-to-speech/{{voice_id}}");
