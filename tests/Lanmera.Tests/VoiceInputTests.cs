@@ -12,7 +12,8 @@ namespace Lanmera.Tests
 {
     /// <summary>
     /// Editor-mode players share one Logs folder, and the microphone WAV and service addresses are process settings, so
-    /// these tests run alone; the speech-to-text stand-in's microphone hears "Mel gather berries".
+    /// these tests run alone; the speech-to-text stand-in's microphone hears "Mel gather berries". ElevenLabs' speech to
+    /// text is answered by the voice stand-in, as ElevenLabs' one host answers both.
     /// </summary>
     [CollectionDefinition(nameof(VoiceInputTests), DisableParallelization = true)]
     public class VoiceInputCollection : ICollectionFixture<VoiceServices>, ICollectionFixture<SpeechToTextService> { }
@@ -23,35 +24,52 @@ namespace Lanmera.Tests
     {
         static readonly string EditorLogs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "Logs"));
         readonly VoiceServices _services;
-        public VoiceInputTests(VoiceServices services) { _services = services; }
+        readonly SpeechToTextService _speechToText;
+        public VoiceInputTests(VoiceServices services, SpeechToTextService speechToText) { _services = services; _speechToText = speechToText; }
 
-        /// <summary>An editor single player holding V for the length of what its microphone hears.</summary>
-        PlayerRun HoldV(double seconds, Dictionary<string, string> extra = null)
+        /// <summary>
+        /// An editor single player holding V for the length of what its microphone hears; started with --singleplayer,
+        /// or from the start screen through the given clicks. The only speech-to-text key is ElevenLabs'.
+        /// </summary>
+        PlayerRun HoldV(double seconds, Dictionary<string, string> extra = null, params string[] clicks)
         {
             var settings = _services.Settings();
             settings["LANMERA_HOST_EDITOR"] = "1";
-            settings["GROQ_API_KEY"] = settings["OPENAI_API_KEY"] = "test-key";
             foreach (var setting in extra ?? new()) settings[setting.Key] = setting.Value;
-            var run = new PlayerRun("--singleplayer", settings);
+            var run = new PlayerRun(clicks.Length == 0 ? "--singleplayer" : "", settings);
+            foreach (string click in clicks) { run.Send("click " + click); run.Send("wait 0.1"); }
             Assert.True(run.WaitFor("[scenario] server beat-entered beat=01-wake-at-camp", 60), run.Output);
-            // The start's microphone check has the one device to itself until its verdict.
-            Assert.True(run.WaitFor("[mic] preflight verdict="), run.Output);
+            // The --singleplayer start's microphone check has the one device to itself until its verdict.
+            if (clicks.Length == 0) Assert.True(run.WaitFor("[mic] preflight verdict="), run.Output);
             run.Send("key down V");
             run.Send($"wait {seconds}");
             run.Send("key up V");
             return run;
         }
 
+        /// <summary>
+        /// The default stack's ElevenLabs Scribe and Deepgram Nova-2 picked on the AI models card each get the turn with
+        /// the vocabulary's key terms; the stand-ins hear only those words, so "gather" comes back as another.
+        /// </summary>
         [Fact]
-        public void HoldingV_OverASpokenOrder_RecordsItTranscribesIt_AndTheMatchCarriesItOut()
+        public void HoldingV_OverASpokenOrder_TheChosenServiceTranscribesIt_AndTheMatchCarriesItOut()
         {
             using var run = HoldV(1.8);
+            using var deepgram = HoldV(1.8, new() { ["DEEPGRAM_API_KEY"] = "test-key" }, "▸ AI models (testing)", "Deepgram Nova-2", "Single Player", "Start");
+            Assert.True(run.WaitFor("[voice] ai stack stt=elevenlabs/scribe_v2 "), run.Output);
             Assert.True(run.WaitFor("[stt] recording started"), run.Output);
-            Assert.True(run.WaitFor("[stt] heard: \"Mel gather berries\""), run.Output);
+            Assert.True(_services.WaitFor("[tts] speech-to-text scribe_v2: "), _services.Output);
+            Assert.Contains("language en, keyterms \"Lanmera Bork Mel Dut Grix tribe chief camp", _services.Output);
+            Assert.True(run.WaitFor("[stt] heard: \"Mel "), run.Output);
             Assert.True(run.WaitFor("[dispatch] gather({\"who\":[\"Mel\"],\"what\":\"berries\"})"), run.Output);
             Assert.True(run.WaitFor("executed=True: Mel go get berries, chief."), run.Output);
             Assert.True(run.WaitFor("[tts] Lanmera via elevenlabs eleven_flash_v2_5 turn=network:"), run.Output);
-            Assert.Contains("[stt] heard: \"Mel gather berries\"", File.ReadAllText(Path.Combine(EditorLogs, "uncle-lanmera-console.log")));
+            Assert.Contains("[stt] heard: \"Mel ", File.ReadAllText(Path.Combine(EditorLogs, "uncle-lanmera-console.log")));
+
+            Assert.True(deepgram.WaitFor("[voice] ai stack stt=deepgram/nova-2* "), deepgram.Output);
+            Assert.True(_speechToText.WaitFor("[stt] deepgram nova-2: "), deepgram.Output);
+            Assert.True(deepgram.WaitFor("[dispatch] gather({\"who\":[\"Mel\"],\"what\":\"berries\"})"), deepgram.Output);
+            Assert.DoesNotContain("primary transcriber failed", run.Output + deepgram.Output);
         }
 
         [Fact]
@@ -63,13 +81,15 @@ namespace Lanmera.Tests
             {
                 using var none = HoldV(0.5, new() { ["LANMERA_HOST_MIC_WAV"] = "" });
                 using var quiet = HoldV(2.2, new() { ["LANMERA_HOST_MIC_WAV"] = silence });
-                using var down = HoldV(1.8, new() { ["GROQ_BASE_URL"] = $"http://127.0.0.1:{PlayerRun.FreePort()}/openai/v1" });
+                using var keyless = HoldV(1.8, new() { ["ELEVENLABS_API_KEY"] = "", ["OPENAI_API_KEY"] = "test-key" });
 
                 Assert.True(none.WaitFor("[stt] recording unavailable: no microphone detected; typed fallback requested"), none.Output);
                 Assert.True(quiet.WaitFor("[stt] dropped: no transcript from 2."), quiet.Output);
                 Assert.True(quiet.WaitFor("[Lanmera cue] Words lost in wind. Say again, chief?"), quiet.Output);
-                Assert.True(down.WaitFor("[stt] primary transcriber failed; trying configured fallback"), down.Output);
-                Assert.True(down.WaitFor("[stt] heard: \"Mel "), down.Output);
+                Assert.True(keyless.WaitFor("[stt] ELEVENLABS_API_KEY is not set."), keyless.Output);
+                Assert.True(keyless.WaitFor("[stt] primary transcriber failed; trying configured fallback"), keyless.Output);
+                Assert.True(keyless.WaitFor("[stt] heard: \"Mel "), keyless.Output);
+                Assert.True(_speechToText.WaitFor("[stt] openai gpt-transcribe: "), keyless.Output);
                 none.Send("wait 3");
                 Assert.False(none.WaitFor("[stt] recording started", 3), none.Output);
                 foreach (var run in new[] { none, quiet }) Assert.DoesNotContain("[dispatch]", run.Output);
