@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
@@ -77,8 +76,6 @@ namespace VoiceEngine.Speech
             request.timeout = 30;
             request.SetRequestHeader("Authorization", "Bearer " + _apiKey);
 
-            string operationId = Guid.NewGuid().ToString("N");
-            DateTime startedAtUtc = DateTime.UtcNow;
             // Built before the send so that every trace outcome (thrown, HTTP failure, malformed
             // body, success) carries the same request description.
             string requestMetadata = new JObject
@@ -91,70 +88,7 @@ namespace VoiceEngine.Speech
                 ["capture_truncated"] = LastCaptureTruncated,
                 ["audio_bytes"] = wav.Length,
             }.ToString(Newtonsoft.Json.Formatting.None);
-            var timer = Stopwatch.StartNew();
-            string responseBody = null;
-            string error = null;
-            bool success = false;
-
-            try
-            {
-                // An exception here is traced at once and rethrown, because the finally below only
-                // records timing; the base class catches the rethrow to try its fallback.
-                await request.SendWebRequest();
-            }
-            catch (Exception exception)
-            {
-                error = AiTrace.Redact(exception.Message, _apiKey);
-                Trace(operationId, startedAtUtc, timer.Elapsed.TotalMilliseconds, false, request, requestMetadata, responseBody, error);
-                throw;
-            }
-            finally
-            {
-                timer.Stop();
-                // Recorded on both paths, so LastTranscriptionMs reflects the round-trip even when
-                // the request threw.
-                LastTranscriptionMs = timer.Elapsed.TotalMilliseconds;
-            }
-
-            // Read before the status check so a failed response body can be logged and traced.
-            responseBody = request.downloadHandler.text;
-            if (request.result != UnityWebRequest.Result.Success)
-            {
-                error = $"HTTP {request.responseCode}";
-                Debug.LogWarning(DevLoop.DevLoopTags.Message(Options.LogTag, $"OpenAI transcription failed ({request.responseCode}): " + AiTrace.Redact(responseBody, _apiKey)));
-                Trace(operationId, startedAtUtc, timer.Elapsed.TotalMilliseconds, false, request, requestMetadata, responseBody, error);
-                // A non-success HTTP result returns null instead of throwing, which the base class
-                // also treats as a failure that may go to the fallback.
-                return null;
-            }
-            try
-            {
-                // A missing or whitespace-only "text" counts as a failure in the trace, yet the
-                // trimmed value (possibly empty or null) is still returned as is.
-                string transcript = ((string)JObject.Parse(responseBody)["text"])?.Trim();
-                success = !string.IsNullOrWhiteSpace(transcript);
-                if (!success) error = "response held no transcript";
-                return transcript;
-            }
-            catch (Exception exception)
-            {
-                error = exception.Message;
-                Debug.LogWarning(DevLoop.DevLoopTags.Message(Options.LogTag, "OpenAI transcription response was malformed: " + exception.Message));
-                return null;
-            }
-            finally
-            {
-                // This finally runs after either return above, so the success path and the
-                // malformed path each produce exactly one trace record.
-                Trace(operationId, startedAtUtc, timer.Elapsed.TotalMilliseconds, success, request, requestMetadata, responseBody, error);
-            }
+            return await SendTranscription(request, "OpenAI", _model, _apiKey, _traceSink, requestMetadata, answer => (string)answer["text"]);
         }
-
-        /// <summary>
-        /// A responseCode of 0 means no HTTP response was received and is recorded as null; every
-        /// free-text field is redacted against the API key.
-        /// </summary>
-        private void Trace(string operationId, DateTime startedAtUtc, double durationMs, bool success, UnityWebRequest request, string requestMetadata, string responseBody, string error)
-            => AiTrace.SafeRecord(_traceSink, new AiTraceRecord(operationId, AiOperationKind.SpeechTranscription, "openai", _model, startedAtUtc, durationMs, success, request.responseCode > 0 ? request.responseCode : (long?)null, AiTrace.Redact(requestMetadata, _apiKey), AiTrace.Redact(responseBody, _apiKey), AiTrace.Redact(error, _apiKey)));
     }
 }
