@@ -162,7 +162,10 @@ namespace Lanmera.Voice
             // hand the slot to AI control.
             if (_serverRuntime != null
                 && _match != null
-                && IsValidFactionIndex(factionId, _match.PlayerCount))
+                && IsValidFactionIndex(factionId, _match.PlayerCount)
+                && !(TryGetServerSlot(factionId, out FactionSlot ownerSlot)
+                    && ownerSlot.ClientId.HasValue
+                    && ownerSlot.ClientId.Value != clientId))
             {
                 // A late close from a reconnected peer is ignored unless this
                 // session still records that peer owning the faction.
