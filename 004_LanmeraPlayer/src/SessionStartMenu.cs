@@ -375,6 +375,7 @@ namespace Lanmera.Player
             // Set first so a failure below is not retried every frame; the player retries by
             // pressing Start, which resets the flag.
             _soloConnectAttempted = true;
+            StopMicCapture();
 
             if (_soloTicket == null
                 || !MultiplayerBootstrap.StartOnlineSoloClient(_soloTicket.Address, _soloTicket.Port,
