@@ -53,7 +53,8 @@ namespace Lanmera.Player
         void Awake()
         {
             Application.logMessageReceived += OnLog;
-            _audio = GetComponent<AudioSource>() ?? gameObject.AddComponent<AudioSource>();
+            _audio = GetComponent<AudioSource>();
+            if (_audio == null) _audio = gameObject.AddComponent<AudioSource>();
             // Fully 2D so playback volume does not change as the camera orbits.
             _audio.spatialBlend = 0f;
         }
