@@ -367,7 +367,7 @@ public static class CampfireVisualBootstrap
     {
         // Dedicated servers get no visuals, and callers must handle the null return.
         if (root == null || MultiplayerBootstrap.IsServerProcess) return null;
-        var visual = root.GetComponent<CampfireVisual>() ?? root.gameObject.AddComponent<CampfireVisual>();
+        if (!root.TryGetComponent(out CampfireVisual visual)) visual = root.gameObject.AddComponent<CampfireVisual>();
         if (visual.IsConfigured) return visual;
         // Loads only while the cache is null, so a missing asset is retried on later attaches.
         _config ??= Resources.Load<CampfireVisualConfig>("CampfireVisualConfig");
