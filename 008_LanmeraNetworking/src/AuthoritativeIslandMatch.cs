@@ -1536,7 +1536,15 @@ namespace Lanmera.Networking
             if (member.Defeated) return;
             // Health never drops below zero. Reaching zero defeats and idles the member at once.
             member.Health = Math.Max(0, member.Health - 1);
-            if (member.Health == 0) { member.Defeated = true; member.Idle(); }
+            if (member.Health == 0)
+            {
+                member.Defeated = true;
+                // A defeated member gets no further orders, so every hold it has is given back,
+                // including a claim on a carcass it was butchering.
+                if (member.SourceIndex >= 0 && member.SourceIndex < _boarClaims.Length && _boarClaims[member.SourceIndex] == member) _boarClaims[member.SourceIndex] = null;
+                CancelWork(FactionFor(member), member);
+                member.Idle();
+            }
             _revision++;
         }
 
@@ -2105,6 +2113,7 @@ namespace Lanmera.Networking
             {
                 MemberRuntime rival = rivals.Members[rivalIndex];
                 if (rival.Defeated) continue;
+                rival.PathRetry.Tick(deltaSeconds);
                 float chiefDistance = rival.Position.PlanarDistanceTo(human.Chief);
                 // Engagement is permanent: once within 11 m, or once struck, a rival pursues
                 // whenever the chief is within 18 m.
