@@ -190,8 +190,11 @@ namespace Lanmera.Networking
         public static bool TrySample(float x, float z, out float groundY)
         {
             var source = new Vector3(x, SampleHeight, z);
+            // A hit that lies beside (x, z) rather than under it is not the ground at this position.
             if (NavMesh.SamplePosition(
-                source, out NavMeshHit hit, SampleWindow, NavMesh.AllAreas))
+                    source, out NavMeshHit hit, SampleWindow, NavMesh.AllAreas)
+                && new Vector2(hit.position.x - x, hit.position.z - z).sqrMagnitude
+                    <= CharacterControllerChiefCollision.Radius * CharacterControllerChiefCollision.Radius)
             {
                 groundY = hit.position.y;
                 return true;
