@@ -244,9 +244,9 @@ namespace Lanmera.Networking
                     Time.realtimeSinceStartupAsDouble);
                 return;
             }
-            // 128 bytes is only the initial capacity; the -1 max size lets the writer grow for
-            // larger batches.
-            var writer = new FastBufferWriter(128, Allocator.Temp, -1);
+            // 128 bytes is only the initial capacity; the int.MaxValue max size lets the writer
+            // grow for larger batches.
+            var writer = new FastBufferWriter(128, Allocator.Temp, int.MaxValue);
             try
             {
                 ChiefInputBatchCodec.Write(ref writer, batch);
