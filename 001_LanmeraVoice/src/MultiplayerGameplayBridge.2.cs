@@ -119,8 +119,8 @@ public sealed partial class MultiplayerGameplayBridge : MonoBehaviour, IAuthorit
                 // The cache entry is refetched when it is missing or its component was destroyed.
                 if (!_carriedVisualCache.TryGetValue(memberProxy, out var carriedVisual) || carriedVisual == null)
                 {
-                    carriedVisual = memberProxy.GetComponent<CarriedResourceVisual>()
-                        ?? memberProxy.gameObject.AddComponent<CarriedResourceVisual>();
+                    if (!memberProxy.TryGetComponent(out carriedVisual))
+                        carriedVisual = memberProxy.gameObject.AddComponent<CarriedResourceVisual>();
                     _carriedVisualCache[memberProxy] = carriedVisual;
                 }
                 carriedVisual.Apply(member.CarriedResource, member.CarriedAmount);
