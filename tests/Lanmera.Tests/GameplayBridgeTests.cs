@@ -301,6 +301,20 @@ namespace Lanmera.Tests
         }
 
         [Fact]
+        public void AGathererDefeatedOnItsWay_GivesBackItsCampRoom_SoTheCampStillFills()
+        {
+            var match = new AuthoritativeIslandMatch(2);
+            match.SetPresence(0, SlotPresence.Human);
+            Assert.True(match.ExecuteCommand(0, "gather", "{\"who\":[\"Mel\"],\"what\":\"berries\"}").Executed);
+            bool defeated = false;
+            while (!defeated) Assert.True(match.TryDamageHumanMember(0, 2, out defeated));
+            Assert.True(match.ExecuteCommand(0, "gather", "{\"who\":[\"Bork\"],\"what\":\"berries\"}").Executed);
+            for (int step = 0; step < 20000 && match.Snapshot().Factions[0].Members[1].Task != NetworkTribeTask.Idle; step++)
+                match.Advance(0.1f, true);
+            Assert.Equal(IxdaNo.CampInventory.BerryCapacity, match.Snapshot().Factions[0].BerriesAtCamp);
+        }
+
+        [Fact]
         public void AnOrderLeftUnansweredForSixSeconds_IsSpokenAsUnheard()
         {
             StartLocalSession();
