@@ -6,7 +6,7 @@ using IxdaNo;
 namespace Lanmera.Player
 {
     /// <summary>
-    /// Slice 194 — the two camera modes, swapped with Tab.
+    /// The two camera modes, swapped with Tab.
     /// <para>
     /// **First person** (default) is unchanged: the camera is parented to the head pivot and
     /// <see cref="ChiefController"/> owns the look. **Flyover** detaches the camera, and THIS script
@@ -32,7 +32,7 @@ namespace Lanmera.Player
 
         public ChiefCamMode Mode { get; private set; } = ChiefCamMode.FirstPerson;
 
-        // Slice 197: follow-cam target, set when the player clicks a player in the scoreboard.
+        // Follow-cam target, set when the player clicks a player in the scoreboard.
         Transform _followTarget;
         string _followTargetName;
         // True once the player started steering a follow-cam — stop eating their mouse then.
@@ -97,7 +97,7 @@ namespace Lanmera.Player
         }
 
         /// <summary>
-        /// Slice 248: flyover that *honors a camera preset* — the showcase path. A plain
+        /// Flyover that *honors a camera preset* — the showcase path. A plain
         /// <see cref="EnterFlyover"/> keeps whatever angle the head pivot happened to have (often
         /// first-person, straight at dirt), which is how "flyover" kept reading as ground-level.
         /// </summary>
@@ -117,7 +117,7 @@ namespace Lanmera.Player
         }
 
         /// <summary>
-        /// Slice 197: cut to a watching camera that trails <paramref name="target"/> from behind —
+        /// Cut to a watching camera that trails <paramref name="target"/> from behind —
         /// the base of the scoreboard, so clicking a player means "go watch them", not "annotate a
         /// frozen screenshot". It is a real <see cref="CameraModeController.Mode"/>, so it holds
         /// until the player hits Tab or moves.

@@ -5,7 +5,7 @@ using Lanmera.Tribe;
 namespace Lanmera.Player
 {
     /// <summary>
-    /// Slice 190 — playable first-person start, built at runtime the same way
+    /// Playable first-person start, built at runtime the same way
     /// <see cref="TribeBootstrap"/> builds the caveman rig.
     /// <para>
     /// There is deliberately no scene YAML to author: "where is the spawn point" is a gameplay fact

@@ -6,7 +6,7 @@ using Lanmera.Networking;
 namespace Lanmera.Player
 {
     /// <summary>
-    /// Slice 190 — the chief's body.
+    /// The chief's body.
     /// <para>
     /// Mouse-look on this root, pitch applied to the <c>HeadPivot</c> child (the pivot carries the
     /// camera, so pitch drives what the player sees). Keeping yaw on the root means movement is

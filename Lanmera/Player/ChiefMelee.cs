@@ -8,7 +8,7 @@ using Lanmera.Tribe;
 namespace Lanmera.Player
 {
     /// <summary>
-    /// Slice 192 — the chief's club, held low on the first-person right hand.
+    /// The chief's club, held low on the first-person right hand.
     /// <para>The pose lives in the library's <c>ClubSwingRig</c> so the duel variant's chiefs share
     /// this exact swing. What stays HERE is the singleplayer-local hit sweep and the impact feel.</para>
     /// <para>The head pivot pitches DOWN (clamp −89°) and the pivot carries the camera; the body's
@@ -42,7 +42,7 @@ namespace Lanmera.Player
         /// resolved by <see cref="ClubStrikeResolver"/>.</summary>
         public static event Action<string, string, bool> HitObserved;
 
-        /// <summary>Slice H07: the local sweep killed a boar.</summary>
+        /// <summary>The local sweep killed a boar.</summary>
         public static event Action<string> BoarKilled;
 
         /// <summary>
@@ -62,7 +62,7 @@ namespace Lanmera.Player
         {
             bool locked = Cursor.lockState == CursorLockMode.Locked;
 
-            // Slice R04 — a swing can only START on a plain press while the cursor was already
+            // A swing can only START on a plain press while the cursor was already
             // locked. A click that RELEASES a modal surface while the cursor is still free must
             // not count, or the very next frame, once the cursor relocked, a free swing would cut
             // through.

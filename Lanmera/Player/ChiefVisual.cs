@@ -4,7 +4,7 @@ using Lanmera.Tribe;
 namespace Lanmera.Player
 {
     /// <summary>
-    /// Slice 190 — puts a caveman body on the chief, and hides that body's head from its own camera.
+    /// Puts a caveman body on the chief, and hides that body's head from its own camera.
     /// <para>
     /// Reuses <see cref="CavemanRig"/> / <see cref="TribeVisualConfig"/> rather than building a
     /// parallel rig: one skeleton, one set of clips, one club socket — a second copy would drift

@@ -28,7 +28,7 @@ namespace Lanmera.Telemetry
         public const string NetworkSample = "network_sample";
         public const string ServerFault = "server_fault";
         public const string AiConfigApplied = "ai_config_applied";
-        // Slice-combat lifecycle (client-emitted gameplay funnel steps).
+        // Combat lifecycle (client-emitted gameplay funnel steps).
         public const string CombatSwing = "combat_swing";
         public const string CombatHit = "combat_hit";
         public const string BoarKilled = "boar_killed";

@@ -116,8 +116,8 @@ namespace VoiceEngine.Commands
         public bool Listening => _listening || _simulatedListening;
         public bool MicListening => _listening;
         /// <summary>LIVE 0–1 mic level while listening (0 otherwise) — drives
-        /// the GUI's voice-reactive border and the console panel pulse
-        /// (ADR-0006). Under SIMULATED listening (<c>!listen on</c>) it
+        /// the GUI's voice-reactive border and the console panel pulse.
+        /// Under SIMULATED listening (<c>!listen on</c>) it
         /// returns a FIXED LEVEL chosen by <c>!listen on &lt;n&gt;</c>
         /// (default 0.6, mid-range) so the level-driven visuals can be
         /// exercised headlessly without a real microphone.</summary>
@@ -257,7 +257,7 @@ namespace VoiceEngine.Commands
             // turn and no announcement.
             if (reserved)
             {
-                // ADR-0003: reserve the Turn id at capture-END hand-off, not
+                // Reserve the Turn id at capture-END hand-off, not
                 // dequeue, so the queue contract and queued dropouts can quote
                 // a stable turn id while the buffered turn waits.
                 var reservedTurn = _turnTrace.ReserveTurn(utterance, sttMs);
@@ -269,7 +269,7 @@ namespace VoiceEngine.Commands
                 if (_gate.ShouldAnnounceStandby)
                 {
                     // One assistant announcement per turn, on the transcript
-                    // path (ADR-0006).
+                    // path.
                     SpeakAs(_roster.Default.Item2, _strings.StandBy);
                 }
             }
@@ -283,7 +283,7 @@ namespace VoiceEngine.Commands
         /// verb reports, stated in world terms, phrased as a possibility: it
         /// is what the executor tells the captain, never spoken aloud.
         /// <paramref name="provenance"/> names what TERMS this stands in
-        /// (e.g. "query:sensors.contacts", "conversation" — ADR-0005).
+        /// (e.g. "query:sensors.contacts", "conversation").
         /// <para>
         /// The slot clears only by executing under it, superseding execution,
         /// or scope expiry — never by a time window. A present plan is never
@@ -617,7 +617,7 @@ namespace VoiceEngine.Commands
             _turnTrace.Mark(turn, VoiceTurnTrace.Stage.Dispatch);
 
             // Executing under the standing recommendation clears it — every
-            // OTHER executing turn is a supersede (ADR-0005), noted in the
+            // OTHER executing turn is a supersede, noted in the
             // generated situation.
             string supersede = null;
             // This runs for execute_standing_recommendation too, but TryTake has already emptied
@@ -693,7 +693,7 @@ namespace VoiceEngine.Commands
             var speaker = ResolveResponder(outcome);
             // Ship a color request: the responding character writes its own
             // short reply; a null/blank response is the speak-nothing
-            // contract — STAY SILENT (ADR-0009). The catalog ack above
+            // contract — STAY SILENT. The catalog ack above
             // already voiced the normative acknowledgement, so nothing
             // canned is substituted.
             string catalogAck = _roster.Acknowledge(deterministicAcks);
@@ -900,7 +900,7 @@ namespace VoiceEngine.Commands
             // With no scope hook, recommendations never expire on their own.
             if (!Recommendation.HasPlan || _hooks.RecommendationStillInScope == null) return;
             // Provenance crosses the seam as WHAT the recommendation stands
-            // in (ADR-0005): the seam judges scope from what terms the plan's
+            // in: the seam judges scope from what terms the plan's
             // steps NAME.
             if (_hooks.RecommendationStillInScope(Recommendation.Provenance)) return;
             Recommendation.Expire();
