@@ -90,7 +90,7 @@ namespace Lanmera.Networking
             AuthoritativeSessionDescriptor descriptor,
             ReplicationV10Manifest manifest)
         {
-            // UGR-016 accepts a session only after it matches the exact live or
+            // A session is accepted only after it matches the exact live or
             // headless host and the participant authenticated for that host.
             if (descriptor.ProtocolVersion != 13 ||
                 descriptor.ProtocolVersion != manifest.ProtocolVersion)
@@ -245,7 +245,7 @@ namespace Lanmera.Networking
             // The copy is taken after the sequence and id are assigned, so the queued command
             // carries them.
             var owned = RoundTrip(command);
-            // UGR-024 keeps ownership copying at the route boundary. A bounded
+            // Ownership copying stays at the route boundary. A bounded
             // queue may reject capacity pressure, but a full queue is not a
             // transport failure and never blocks the simulation thread here.
             _serverRuntime.TryEnqueueCommand(_participant, owned);

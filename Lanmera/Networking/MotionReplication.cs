@@ -6,7 +6,7 @@ namespace Lanmera.Networking
 {
     public static class MotionReplication
     {
-        // UGR-015's production topology is four factions, six records per
+        // The production topology is four factions, six records per
         // faction, twenty-four records total. The constants mirror the Core
         // motion topology without depending on Unity scene MonoBehaviours.
         public const int MaximumFactionCount = 4;
@@ -80,8 +80,8 @@ namespace Lanmera.Networking
         public int ActiveEntityCount => ActiveFactionCount * MotionReplication.EntitiesPerFaction;
         public uint TeleportMask { get; set; }
 
-        // UGR-019 factions own one chief at 6i + 0 followed by five members.
-        // UGR-020 fixed-point motion fills all twenty-four entries each tick.
+        // Factions own one chief at 6i + 0 followed by five members.
+        // Fixed-point motion fills all twenty-four entries each tick.
         public Vector3[] Positions { get; }
         public Vector3[] Velocities { get; }
         public float[] Yaws { get; }
@@ -130,7 +130,7 @@ namespace Lanmera.Networking
         private readonly double _interval;
         private double _remainder;
 
-        // UGR-020 drains a thirty-hertz motion producer by independent elapsed
+        // Drains a thirty-hertz motion producer by independent elapsed
         // time instead of once per rendered frame. Overflow is bounded to less
         // than one interval per caller and never emits one burst to catch up.
         public CadenceAccumulator(double interval)
@@ -198,7 +198,7 @@ namespace Lanmera.Networking
 
         public double DelaySeconds => _delay;
 
-        // UGR-020 adapts within its declared 0.067-0.15 second envelope from
+        // Adapts within its declared 0.067-0.15 second envelope from
         // observed motion spacing. The variation and target are bounded so a
         // burst perturbs at most two observations and cannot drain the buffer.
         public void Observe(double arrivalTime, double serverTime)
@@ -382,7 +382,7 @@ namespace Lanmera.Networking
     }
 
     // Authority-owned, bounded, copied observations. Exact waits remain with
-    // UGR-022's per-faction clocks; this never becomes a global input queue.
+    // the per-faction clocks; this never becomes a global input queue.
     public sealed class FactionInputMetricWindow
     {
         private readonly BoundedMetricWindow[] _inputAgeMs =
