@@ -154,7 +154,7 @@ namespace Lanmera.Networking
                 return Reject(command, CommandAuthorizationResult.Malformed, "invalid_sequence");
 
             // Must match the protocol version checked by ReplicationV10Manifest.IsValid.
-            if (command.ProtocolVersion != 13)
+            if (command.ProtocolVersion != MultiplayerConfiguration.CurrentProtocolVersion)
                 return Reject(
                     command,
                     "ProtocolMismatch",

@@ -33,7 +33,7 @@ namespace Lanmera.Networking
             };
             Manifest=new ReplicationV10Manifest
             {
-                ProtocolVersion=13,
+                ProtocolVersion=MultiplayerConfiguration.CurrentProtocolVersion,
                 MatchEpoch=match.MatchEpoch,
                 LayoutId=match.LayoutId,
                 SessionKind=SessionKinds.WireName(host.Kind),

@@ -92,7 +92,7 @@ namespace Lanmera.Networking
         {
             // A session is accepted only after it matches the exact live or
             // headless host and the participant authenticated for that host.
-            if (descriptor.ProtocolVersion != 13 ||
+            if (descriptor.ProtocolVersion != MultiplayerConfiguration.CurrentProtocolVersion ||
                 descriptor.ProtocolVersion != manifest.ProtocolVersion)
             {
                 throw new ArgumentException(

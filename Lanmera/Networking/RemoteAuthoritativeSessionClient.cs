@@ -605,7 +605,7 @@ namespace Lanmera.Networking
             if (manifest == null || !manifest.IsValid) return false;
             // Only protocol version 13 is accepted; any other value is refused before the slot
             // checks.
-            if (manifest.ProtocolVersion != 13) return false;
+            if (manifest.ProtocolVersion != MultiplayerConfiguration.CurrentProtocolVersion) return false;
             if (!HasLocalAssignment() ||
                 manifest.HumanSlotCount !=
                     MultiplayerBootstrap.LocalTargetPlayerCount ||

@@ -18,7 +18,7 @@ namespace Lanmera.Networking
             get
             {
                 // The protocol version must equal the one AuthoritativeMatchHost.Submit accepts.
-                return ProtocolVersion == 13
+                return ProtocolVersion == MultiplayerConfiguration.CurrentProtocolVersion
                     && !string.IsNullOrWhiteSpace(MatchEpoch)
                     && !string.IsNullOrWhiteSpace(LayoutId)
                     && !string.IsNullOrWhiteSpace(SessionKind)

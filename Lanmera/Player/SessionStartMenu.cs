@@ -349,7 +349,7 @@ namespace Lanmera.Player
         {
             _soloAllocator = new SoloAllocatorClient();
             _soloAllocator.Start(_onlineSoloConfig.AllocatorUrl, _onlineSoloConfig.Token,
-                13, BuildIdentity.CurrentBuildVersion);
+                MultiplayerConfiguration.CurrentProtocolVersion, BuildIdentity.CurrentBuildVersion);
         }
 
         void ResolveSoloAllocation(double nowSeconds)

@@ -550,7 +550,7 @@ namespace Lanmera.Voice
 
             var request = new GameCommandEnvelope
             {
-                ProtocolVersion = 13,
+                ProtocolVersion = MultiplayerConfiguration.CurrentProtocolVersion,
                 MatchEpoch = _instance._snapshot?.MatchEpoch ?? string.Empty,
                 RequestId = Guid.NewGuid().ToString("N"),
                 Verb = command.Name,

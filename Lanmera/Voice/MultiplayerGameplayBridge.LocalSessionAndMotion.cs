@@ -194,7 +194,7 @@ namespace Lanmera.Voice
                 _localParticipant,
                 new AuthoritativeSessionDescriptor
                 {
-                    ProtocolVersion = 13,
+                    ProtocolVersion = MultiplayerConfiguration.CurrentProtocolVersion,
                     MatchEpoch = _match.MatchEpoch,
                     LayoutId = _match.LayoutId,
                     SessionKind = SessionKinds.WireName(SessionKind.Solo),

@@ -277,11 +277,11 @@ namespace Lanmera.Voice
                 ["client_protocol"] = request == null
                     ? -1
                     : request.ProtocolVersion,
-                ["server_protocol"] = 13,
+                ["server_protocol"] = MultiplayerConfiguration.CurrentProtocolVersion,
                 ["requested_kind"] = string.IsNullOrEmpty(request?.RequestedSessionKind)
                     ? "(default)"
                     : request.RequestedSessionKind
-            }, 13.ToString(
+            }, MultiplayerConfiguration.CurrentProtocolVersion.ToString(
                 CultureInfo.InvariantCulture));
         }
 
@@ -364,7 +364,7 @@ namespace Lanmera.Voice
                 _host,
                 0);
             AiModelStack stack = session.AiConfig.ToStack();
-            _telemetry.BeginMatch(_matchId, 13.ToString(), new JObject
+            _telemetry.BeginMatch(_matchId, MultiplayerConfiguration.CurrentProtocolVersion.ToString(), new JObject
             {
                 ["faction_count"] = configuredFactions,
                 ["target_player_count"] = targetPlayers,

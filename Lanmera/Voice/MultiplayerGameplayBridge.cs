@@ -268,7 +268,7 @@ namespace Lanmera.Voice
                 MatchId = _snapshot.MatchEpoch,
                 ParticipantId = MultiplayerBootstrap.LocalParticipantId, FactionId = MultiplayerBootstrap.LocalFactionId.ToString(),
                 ConnectionId = _network.LocalClientId.ToString(),
-                ProtocolVersion = "13"
+                ProtocolVersion = MultiplayerConfiguration.CurrentProtocolVersion.ToString()
             });
         }
 
@@ -401,7 +401,7 @@ namespace Lanmera.Voice
             {
                 MatchId = matchId,
                 ParticipantId = participantId, FactionId = localFaction, ConnectionId = connectionId,
-                ProtocolVersion = "13"
+                ProtocolVersion = MultiplayerConfiguration.CurrentProtocolVersion.ToString()
             };
             ClientTelemetryRegistry.SetMatchContext(_clientAmbientContext);
         }
