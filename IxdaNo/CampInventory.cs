@@ -85,16 +85,19 @@ namespace IxdaNo
         internal CampInventoryReservation(CampInventory owner, CampResourceKind kind, int amount)
         {
             Owner = owner;
+            Generation = owner.Generation;
             Kind = kind;
             Amount = amount;
-            IsActive = true;
         }
 
+        private bool _completed;
         internal CampInventory Owner { get; }
+        internal int Generation { get; }
         public CampResourceKind Kind { get; }
         public int Amount { get; }
-        public bool IsActive { get; private set; }
-        internal void Complete() => IsActive = false;
+        // The owner's Clear retires every reservation made before it.
+        public bool IsActive => !_completed && Generation == Owner.Generation;
+        internal void Complete() => _completed = true;
     }
 
     /// <summary>
@@ -114,6 +117,8 @@ namespace IxdaNo
 
         private readonly int[] _amounts = new int[3];
         private readonly int[] _reserved = new int[3];
+
+        internal int Generation { get; private set; }
 
         public int Amount(CampResourceKind kind) => _amounts[Index(kind)];
         public int Reserved(CampResourceKind kind) => _reserved[Index(kind)];
@@ -208,8 +213,9 @@ namespace IxdaNo
 
         public void Clear()
         {
-            // Clearing reservations does not deactivate outstanding reservation objects, which can
-            // still be deposited or released afterwards.
+            // Clearing reservations deactivates outstanding reservation objects, so they can no
+            // longer be deposited or released afterwards.
+            Generation++;
             Array.Clear(_amounts, 0, _amounts.Length);
             Array.Clear(_reserved, 0, _reserved.Length);
         }
