@@ -59,17 +59,11 @@ namespace Lanmera.Telemetry
         /// </summary>
         public void RecordJoinRejected(JObject payload, string protocolVersion)
         {
-            // During an active match the rejection carries that match's ids through Record.
-            if (_match != null)
-            {
-                Record("join_rejected", payload);
-                return;
-            }
             var context = new TelemetryEventContext
             {
                 ProtocolVersion = Required(protocolVersion, nameof(protocolVersion))
             };
-            // Without a match the sequence keeps counting from the last match's value instead of
+            // The sequence keeps counting from the current or last match's value instead of
             // restarting.
             long sequence = Interlocked.Increment(ref _serverEventSequence);
             _client.RecordServer("join_rejected", payload, context, sequence, null);

@@ -29,6 +29,11 @@ namespace Lanmera.Tests
             using var stranger = Client(port, "9999");
             Assert.True(stranger.WaitFor("client disconnected; reason=Invite code was not accepted."), stranger.Output);
             Assert.True(server.WaitFor("rejection=InvalidInvite"), server.Output);
+            // The stranger never joined the match, so the server's record of its rejection names none.
+            Assert.True(server.Quit(), server.Output);
+            var rejected = File.ReadLines(Directory.GetFiles(Path.Combine(server.DataFolder, "Telemetry", "sessions")).Single())
+                .Select(Newtonsoft.Json.Linq.JObject.Parse).Single(e => (string)e["event_type"] == "join_rejected");
+            Assert.Equal(Newtonsoft.Json.Linq.JTokenType.Null, rejected["match_id"].Type);
         }
 
         [Fact]
